@@ -11,7 +11,7 @@ namespace Game
     {
         const float HourSeconds = 60f, FarRule = 1000f;
         static readonly FieldInfo SignField = typeof(LookUI).GetField("controlsText", BindingFlags.Instance | BindingFlags.NonPublic);
-        string _look = "", _sign = "", _hand = "(empty)";
+        string _look = "", _sign = "", _hand = "(empty)", _at = "", _weather = "";
         int _purse = int.MinValue;
         float _farNext;
 
@@ -55,6 +55,8 @@ namespace Game
             TextMesh sign = LookUI.instance != null ? SignField.GetValue(LookUI.instance) as TextMesh : null;
             Show("SIGN", sign != null ? sign.text ?? "" : "", ref _sign, "(none)");
             Show("HAND", gp != null && gp.heldItem != null ? gp.heldItem.name : "(empty)", ref _hand, "");
+            Show("AT", World.Player.position.ToString("F1"), ref _at, "");
+            Show("WEATHER", GameState.indoors ? "indoors" : "outdoors", ref _weather, "");
             if (PlayerPurse.crowns == _purse) return;
             _purse = PlayerPurse.crowns;
             Console.WriteLine("PURSE: " + _purse + " crowns");
@@ -67,11 +69,11 @@ namespace Game
             Console.WriteLine(what + ": " + (now.Length == 0 ? empty : now.Replace("\n", " / ")));
         }
 
-        // the held item's look text; else the looked-at button's (a shop item for sale: its name and price)
+        // the held item's look text when it has one; else the looked-at button's (a shop item for sale: its name and price)
         static string LookText(GoPointer gp)
         {
             if (gp == null) return "";
-            if (gp.heldItem != null) return gp.heldItem.lookText ?? "";
+            if (gp.heldItem != null && !string.IsNullOrEmpty(gp.heldItem.lookText)) return gp.heldItem.lookText;
             GoPointerButton b = gp.LookedAt();
             if (b == null) return "";
             ShipItem si = b as ShipItem;
