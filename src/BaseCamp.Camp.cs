@@ -55,6 +55,12 @@ namespace BaseCamp
             Words();
         }
 
+        // A bed taken down with the player in it (a load, the tent packed) lets them go.
+        void OnDestroy()
+        {
+            if (ReferenceEquals(GameState.inBed, gameObject)) { GameState.inBed = null; GameState.sleeping = false; }
+        }
+
         void Words() { lookText = GameState.inBed == gameObject ? "click to get up" : "click to lie down and sleep"; }
     }
 
