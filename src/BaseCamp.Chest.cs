@@ -79,19 +79,11 @@ namespace BaseCamp
         {
             if (quad == null || quad.Length < 3) return;
             Vector3 n = normal.normalized;
-            Vector3 turn = Vector3.zero;
-            for (int i = 1; i + 1 < quad.Length; i++) turn += Vector3.Cross(quad[i] - quad[0], quad[i + 1] - quad[0]);
-            // Unity fronts a triangle seen clockwise: against the normal, each one is flipped.
-            bool flip = Vector3.Dot(turn, n) < 0f;
-            int at = _v.Count;
+            BaseCampPlugin.CampMb.Fan(quad, n, _v.Count, _t);
             foreach (Vector3 p in quad)
             {
                 _v.Add(p); _n.Add(n);
                 _uv.Add(new Vector2(Vector3.Dot(p, b) / tileB + uv.x, Vector3.Dot(p, a) / tileA + uv.y));
-            }
-            for (int i = 1; i + 1 < quad.Length; i++)
-            {
-                _t.Add(at); _t.Add(at + (flip ? i + 1 : i)); _t.Add(at + (flip ? i : i + 1));
             }
         }
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace BaseCamp
@@ -19,16 +20,21 @@ namespace BaseCamp
             {
                 if (pts == null || pts.Length < 3) return;
                 Vector3 n = normal.normalized;
-                // The outline's own turn, summed over its fan. Against the normal, every
-                // triangle is flipped so it fronts the normal (Unity: clockwise from the front).
+                Fan(pts, n, _v.Count, _t);
+                foreach (Vector3 p in pts) { _v.Add(p); _n.Add(n); _uv.Add(Uv(p, u, v)); }
+            }
+
+            /// <summary>The triangles of a convex outline whose first point is vertex b, fronting
+            /// n (Unity: clockwise from the front): against the outline's own turn, each one is
+            /// flipped.</summary>
+            internal static void Fan(Vector3[] pts, Vector3 n, int b, List<int> t)
+            {
                 Vector3 turn = Vector3.zero;
                 for (int i = 1; i + 1 < pts.Length; i++) turn += Vector3.Cross(pts[i] - pts[0], pts[i + 1] - pts[0]);
                 bool flip = Vector3.Dot(turn, n) < 0f;
-                int b = _v.Count;
-                foreach (Vector3 p in pts) { _v.Add(p); _n.Add(n); _uv.Add(Uv(p, u, v)); }
                 for (int i = 1; i + 1 < pts.Length; i++)
                 {
-                    _t.Add(b); _t.Add(b + (flip ? i + 1 : i)); _t.Add(b + (flip ? i : i + 1));
+                    t.Add(b); t.Add(b + (flip ? i + 1 : i)); t.Add(b + (flip ? i : i + 1));
                 }
             }
 
