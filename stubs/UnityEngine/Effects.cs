@@ -10,14 +10,14 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public enum AudioSourceCurveType { CustomRolloff = 0, SpatialBlend = 1, ReverbZoneMix = 2, Spread = 3 }
+    public enum ParticleSystemSimulationSpace { Local = 0 }
+    public enum ParticleSystemScalingMode { Local = 1 }
+    public enum ParticleSystemShapeType { Cone = 4 }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None = 0, Hard = 1 }
+    public enum LightRenderMode { }
+    public enum AudioRolloffMode { Custom = 2 }
+    public enum AudioSourceCurveType { CustomRolloff = 0 }
 
     public struct Keyframe
     {
@@ -102,7 +102,7 @@ namespace UnityEngine
             public MinMaxCurve(float constant) { constantMin = constantMax = constant; curveMultiplier = 0f; curve = null; }
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; curveMultiplier = 0f; curve = null; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) { constantMin = constantMax = 0f; curveMultiplier = multiplier; this.curve = curve; }
-            public float constant { get { return constantMax; } set { constantMax = value; } }
+            public float constant { get { return constantMax; } }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -113,41 +113,40 @@ namespace UnityEngine
             public MinMaxGradient(Color color) { colorMin = colorMax = color; gradient = null; }
             public MinMaxGradient(Color min, Color max) { colorMin = min; colorMax = max; gradient = null; }
             public MinMaxGradient(Gradient gradient) { colorMin = colorMax = Color.white; this.gradient = gradient; }
-            public Color color { get { return colorMax; } set { colorMax = value; } }
         }
 
         public struct MainModule
         {
             readonly ParticleSystem s;
             internal MainModule(ParticleSystem s) { this.s = s; }
-            public bool loop { get { return s._loop; } set { s._loop = value; } }
-            public bool playOnAwake { get { return s._playOnAwake; } set { s._playOnAwake = value; } }
-            public ParticleSystemSimulationSpace simulationSpace { get { return s._space; } set { s._space = value; } }
-            public ParticleSystemScalingMode scalingMode { get { return s._scaling; } set { s._scaling = value; } }
-            public MinMaxCurve startLifetime { get { return s._lifetime; } set { s._lifetime = value; } }
-            public MinMaxCurve startSpeed { get { return s._speed; } set { s._speed = value; } }
-            public MinMaxCurve startSize { get { return s._size; } set { s._size = value; } }
-            public MinMaxCurve gravityModifier { get { return s._gravity; } set { s._gravity = value; } }
-            public int maxParticles { get { return s._maxParticles; } set { s._maxParticles = value; } }
-            public MinMaxGradient startColor { get { return s._startColor; } set { s._startColor = value; } }
+            public bool loop { set { s._loop = value; } }
+            public bool playOnAwake { set { s._playOnAwake = value; } }
+            public ParticleSystemSimulationSpace simulationSpace { set { s._space = value; } }
+            public ParticleSystemScalingMode scalingMode { set { s._scaling = value; } }
+            public MinMaxCurve startLifetime { set { s._lifetime = value; } }
+            public MinMaxCurve startSpeed { set { s._speed = value; } }
+            public MinMaxCurve startSize { set { s._size = value; } }
+            public MinMaxCurve gravityModifier { set { s._gravity = value; } }
+            public int maxParticles { set { s._maxParticles = value; } }
+            public MinMaxGradient startColor { set { s._startColor = value; } }
         }
 
         public struct ShapeModule
         {
             readonly ParticleSystem s;
             internal ShapeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get { return s._shapeOn; } set { s._shapeOn = value; } }
-            public ParticleSystemShapeType shapeType { get { return s._shapeType; } set { s._shapeType = value; } }
-            public float angle { get { return s._angle; } set { s._angle = value; } }
+            public bool enabled { set { s._shapeOn = value; } }
+            public ParticleSystemShapeType shapeType { set { s._shapeType = value; } }
+            public float angle { set { s._angle = value; } }
             public float radius { get { return s._radius; } set { s._radius = value; } }
-            public Vector3 rotation { get { return s._shapeRot; } set { s._shapeRot = value; } }
+            public Vector3 rotation { set { s._shapeRot = value; } }
         }
 
         public struct EmissionModule
         {
             readonly ParticleSystem s;
             internal EmissionModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get { return s._emOn; } set { s._emOn = value; } }
+            public bool enabled { set { s._emOn = value; } }
             public MinMaxCurve rateOverTime { get { return s._rate; } set { s._rate = value; } }
         }
 
@@ -155,16 +154,16 @@ namespace UnityEngine
         {
             readonly ParticleSystem s;
             internal SizeOverLifetimeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get { return s._solOn; } set { s._solOn = value; } }
-            public MinMaxCurve size { get { return s._sol; } set { s._sol = value; } }
+            public bool enabled { set { s._solOn = value; } }
+            public MinMaxCurve size { set { s._sol = value; } }
         }
 
         public struct ColorOverLifetimeModule
         {
             readonly ParticleSystem s;
             internal ColorOverLifetimeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get { return s._colOn; } set { s._colOn = value; } }
-            public MinMaxGradient color { get { return s._col; } set { s._col = value; } }
+            public bool enabled { set { s._colOn = value; } }
+            public MinMaxGradient color { set { s._col = value; } }
         }
 
         public struct SubEmittersModule
@@ -185,7 +184,7 @@ namespace UnityEngine
         internal float _range = 10f, _intensity = 1f;
         internal int _mask = -1;
         internal LightRenderMode _renderMode;
-        public LightType type { get { return _type; } set { _type = value; } }
+        public LightType type { set { _type = value; } }
         public LightShadows shadows { get { return _shadows; } set { _shadows = value; } }
         public Color color { get { return _color; } set { _color = value; } }
         public float range { get { return _range; } set { _range = value; } }
@@ -196,13 +195,10 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object
     {
-        int _samples, _channels, _frequency;
+        int _samples, _frequency;
         AudioClip() { }
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { _name = name ?? "", _samples = lengthSamples, _channels = channels, _frequency = frequency };
-        public int samples => _samples;
-        public int channels => _channels;
-        public int frequency => _frequency;
+            new AudioClip { _name = name ?? "", _samples = lengthSamples, _frequency = frequency };
         public float length => _frequency > 0 ? (float)_samples / _frequency : 0f;
     }
 
@@ -219,9 +215,9 @@ namespace UnityEngine
 
         public AudioClip clip { get { return _clip; } set { _clip = value; } }
         public AudioMixerGroup outputAudioMixerGroup { get { return _group; } set { _group = value; } }
-        public bool loop { get { return _loop; } set { _loop = value; } }
-        public bool playOnAwake { get { return _playOnAwake; } set { _playOnAwake = value; } }
-        public float volume { get { return _volume; } set { _volume = Mathf.Clamp01(value); } }
+        public bool loop { set { _loop = value; } }
+        public bool playOnAwake { set { _playOnAwake = value; } }
+        public float volume { set { _volume = Mathf.Clamp01(value); } }
         public int priority { get { return _priority; } set { _priority = value; } }
         public float spatialBlend { get { return _spatial; } set { _spatial = value; } }
         public float minDistance { get { return _minD; } set { _minD = value; } }

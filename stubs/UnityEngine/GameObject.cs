@@ -16,7 +16,6 @@ namespace UnityEngine
         internal SceneData _scene; // for a root only
         readonly Transform _transform;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
         internal GameObject(string name, bool root)
         {
@@ -34,7 +33,6 @@ namespace UnityEngine
         public int layer { get { return _layer; } set { _layer = value; } }
         public string tag
         {
-            get { return _tag; }
             set
             {
                 if (!Tags.Contains(value ?? "")) throw new UnityException("Tag: " + value + " is not defined.");
@@ -42,7 +40,6 @@ namespace UnityEngine
             }
         }
         public bool CompareTag(string t) => _tag == t;
-        public Scene scene => new Scene(_transform.root.gameObject._scene);
 
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (_transform._parent == null || _transform._parent.gameObject.activeInHierarchy);
@@ -166,12 +163,9 @@ namespace UnityEngine
         internal bool _awoken, _started, _live;
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
-        public string tag { get { return gameObject.tag; } set { gameObject.tag = value; } }
         public bool CompareTag(string t) => gameObject.CompareTag(t);
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);

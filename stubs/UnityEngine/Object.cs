@@ -40,7 +40,6 @@ namespace UnityEngine
             set { if (this is Component c && c.gameObject != null) c.gameObject._name = value ?? ""; else _name = value ?? ""; }
         }
 
-        public int GetInstanceID() => _id;
         public override int GetHashCode() => _id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && _destroyed;
         public override string ToString() => name + " (" + GetType().FullName + ")";
@@ -115,7 +114,6 @@ namespace UnityEngine
         }
 
         // ---- Instantiate
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, true, false, default, default);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             (T)Clone(original, parent, worldPositionStays, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>

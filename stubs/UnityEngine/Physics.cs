@@ -15,7 +15,6 @@ namespace UnityEngine
         public Vector3 point => _point;
         public Vector3 normal => _normal;
         public float distance => _distance;
-        public Transform transform => _collider != null ? _collider.transform : null;
     }
 
     public class Collider : Component
@@ -59,9 +58,9 @@ namespace UnityEngine
     {
         internal float _radius = 0.5f, _height = 2f;
         internal Vector3 _center;
-        public float radius { get { return _radius; } set { _radius = value; } }
-        public float height { get { return _height; } set { _height = value; } }
-        public Vector3 center { get { return _center; } set { _center = value; } }
+        public float radius { set { _radius = value; } }
+        public float height { set { _height = value; } }
+        public Vector3 center { set { _center = value; } }
         internal override bool Box(out Matrix4x4 m)
         {
             m = Matrix4x4.TRS(transform.TransformPoint(_center), Quaternion.identity, new Vector3(_radius * 2f, _height, _radius * 2f));
@@ -74,8 +73,8 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         internal bool _kinematic, _detect = true;
-        public bool isKinematic { get { return _kinematic; } set { _kinematic = value; } }
-        public bool detectCollisions { get { return _detect; } set { _detect = value; } }
+        public bool isKinematic { set { _kinematic = value; } }
+        public bool detectCollisions { set { _detect = value; } }
     }
 
     public static class Physics
@@ -118,10 +117,6 @@ namespace UnityEngine
             hitInfo = all.Length > 0 ? all[0] : default(RaycastHit);
             return all.Length > 0;
         }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default(Quaternion), int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

@@ -5,10 +5,10 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
-    public enum RenderQueue { Geometry = 2000, Transparent = 3000 }
-    public enum CompareFunction { Disabled = 0, LessEqual = 4, Always = 8 }
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum RenderQueue { Transparent = 3000 }
+    public enum CompareFunction { LessEqual = 4 }
+    public enum IndexFormat { UInt32 = 1 }
     public enum ShadowCastingMode { Off = 0, On = 1 }
     public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
     public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
@@ -16,11 +16,11 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextAlignment { Left = 0, Center = 1, Right = 2 }
+    public enum FilterMode { Bilinear = 1, Trilinear = 2 }
+    public enum TextAnchor { MiddleCenter = 4 }
+    public enum TextAlignment { Center = 1 }
 
     public sealed class Camera : Behaviour
     {
@@ -52,7 +52,7 @@ namespace UnityEngine
             set { _mats = value == null ? new Material[0] : (Material[])value.Clone(); }
         }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get { return _receive; } set { _receive = value; } }
+        public bool receiveShadows { set { _receive = value; } }
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
     }
@@ -84,9 +84,8 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds => _bounds;
         public int vertexCount => _v.Length;
-        public Vector3[] vertices { get { return (Vector3[])_v.Clone(); } set { _v = (Vector3[])value.Clone(); } }
-        public Vector3[] normals { get { return (Vector3[])_n.Clone(); } set { _n = (Vector3[])value.Clone(); } }
-        public Vector2[] uv { get { return _uv[0] == null ? new Vector2[0] : (Vector2[])_uv[0].Clone(); } set { _uv[0] = (Vector2[])value.Clone(); } }
+        public Vector3[] vertices { get { return (Vector3[])_v.Clone(); } }
+        public Vector3[] normals { get { return (Vector3[])_n.Clone(); } }
         public int[] triangles
         {
             get { var all = new List<int>(); foreach (var s in _subs) all.AddRange(s); return all.ToArray(); }
@@ -97,7 +96,6 @@ namespace UnityEngine
             set { while (_subs.Count > value) _subs.RemoveAt(_subs.Count - 1); while (_subs.Count < value) _subs.Add(new int[0]); }
         }
 
-        public int[] GetTriangles(int submesh) => (int[])_subs[submesh].Clone();
         public void SetVertices(List<Vector3> v) { _v = v.ToArray(); }
         public void SetNormals(List<Vector3> n) { _n = n.ToArray(); }
         public void SetUVs(int channel, List<Vector2> uvs) { _uv[channel] = uvs.ToArray(); }
@@ -230,28 +228,21 @@ namespace UnityEngine
 
         public Shader shader => _shader;
         public bool HasProperty(string n) => _shader != null && Array.IndexOf(_shader._props, n) >= 0;
-        public int renderQueue { get { return _queue >= 0 ? _queue : _shader != null ? _shader._queue : 2000; } set { _queue = value; } }
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
+        public int renderQueue { set { _queue = value; } }
+        public Color color { set { SetColor("_Color", value); } }
         public Texture mainTexture { get { Texture t; return _textures.TryGetValue("_MainTex", out t) ? t : null; } set { _textures["_MainTex"] = value; } }
 
         public void SetFloat(string n, float v) { _floats[n] = v; }
-        public float GetFloat(string n) { float v; return _floats.TryGetValue(n, out v) ? v : 0f; }
         public void SetInt(string n, int v) { _floats[n] = v; }
-        public int GetInt(string n) => (int)GetFloat(n);
         public void SetVector(string n, Vector4 v) { _vectors[n] = v; }
-        public Vector4 GetVector(string n) { Vector4 v; return _vectors.TryGetValue(n, out v) ? v : default(Vector4); }
         public void SetColor(string n, Color c) { _vectors[n] = new Vector4(c.r, c.g, c.b, c.a); }
-        public Color GetColor(string n) { var v = GetVector(n); return new Color(v.x, v.y, v.z, v.w); }
         public void EnableKeyword(string k) { _keywords.Add(k); }
         public void DisableKeyword(string k) { _keywords.Remove(k); }
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
     }
 
     public class Texture : Object
     {
         internal int _w, _h;
-        public int width => _w;
-        public int height => _h;
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
@@ -274,12 +265,6 @@ namespace UnityEngine
             if (!_readable) throw new UnityException("Texture '" + name + "' is not readable.");
             if (colors == null || colors.Length != _pixels.Length) throw new UnityException("SetPixels32 called with invalid number of pixels in the array");
             _pixels = (Color32[])colors.Clone();
-        }
-
-        public Color32[] GetPixels32()
-        {
-            if (!_readable) throw new UnityException("Texture '" + name + "' is not readable.");
-            return (Color32[])_pixels.Clone();
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
@@ -316,11 +301,11 @@ namespace UnityEngine
         internal float _charSize = 1f;
         internal Color _color = Color.white;
         public string text { get { return _text; } set { _text = value; } }
-        public Font font { get { return _font; } set { _font = value; } }
-        public TextAnchor anchor { get { return _anchor; } set { _anchor = value; } }
-        public TextAlignment alignment { get { return _alignment; } set { _alignment = value; } }
-        public int fontSize { get { return _fontSize; } set { _fontSize = value; } }
-        public float characterSize { get { return _charSize; } set { _charSize = value; } }
-        public Color color { get { return _color; } set { _color = value; } }
+        public Font font { set { _font = value; } }
+        public TextAnchor anchor { set { _anchor = value; } }
+        public TextAlignment alignment { set { _alignment = value; } }
+        public int fontSize { set { _fontSize = value; } }
+        public float characterSize { set { _charSize = value; } }
+        public Color color { set { _color = value; } }
     }
 }

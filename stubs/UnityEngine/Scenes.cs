@@ -15,11 +15,8 @@ namespace UnityEngine.SceneManagement
     {
         readonly SceneData _d;
         internal Scene(SceneData d) { _d = d; }
-        public string name => _d?.name;
         internal int handle => _d?.handle ?? 0;
         public bool isLoaded => _d != null;
-        public bool IsValid() => _d != null;
-        public int rootCount => _d?.roots.Count ?? 0;
         public GameObject[] GetRootGameObjects() => _d == null ? new GameObject[0] : _d.roots.ToArray();
         public static bool operator ==(Scene a, Scene b) => a._d == b._d;
         public static bool operator !=(Scene a, Scene b) => a._d != b._d;
@@ -48,21 +45,12 @@ namespace UnityEngine.SceneManagement
 
         public static int sceneCount => Loaded.Count;
         public static Scene GetSceneAt(int index) => new Scene(Loaded[index]);
-        public static Scene GetActiveScene() => new Scene(ActiveData);
 
         public static Scene CreateScene(string sceneName)
         {
             foreach (var s in Loaded)
                 if (s.name == sceneName) throw new ArgumentException("A scene named '" + sceneName + "' is already loaded.");
             return new Scene(Make(sceneName));
-        }
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            var d = Data(scene);
-            if (d == null || d == _ddol) return false;
-            ActiveData = d;
-            return true;
         }
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)

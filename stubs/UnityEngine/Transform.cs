@@ -16,7 +16,6 @@ namespace UnityEngine
         internal Transform(GameObject go) { gameObject = go; }
 
         public Transform parent => _parent;
-        public int childCount => _children.Count;
         public Transform GetChild(int i) => _children[i];
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
@@ -24,7 +23,6 @@ namespace UnityEngine
         public Vector3 localPosition { get { return _lp; } set { _lp = value; } }
         public Quaternion localRotation { get { return _lr; } set { _lr = value.Normalized(); } }
         public Vector3 localScale { get { return _ls; } set { _ls = value; } }
-        public Vector3 localEulerAngles { get { return _lr.eulerAngles; } set { _lr = Quaternion.Euler(value); } }
 
         public Vector3 position
         {
@@ -38,11 +36,10 @@ namespace UnityEngine
             set { _lr = (_parent == null ? value : Quaternion.Inverse(_parent.rotation) * value).Normalized(); }
         }
 
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
+        public Vector3 eulerAngles { get { return rotation.eulerAngles; } }
         public Vector3 lossyScale => _parent == null ? _ls : localToWorldMatrix.ScaleIn(rotation);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -57,15 +54,8 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion q) { position = p; rotation = q; }
-
-        public void LookAt(Vector3 worldPosition)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, Vector3.up);
-        }
 
         public bool IsChildOf(Transform t)
         {

@@ -46,7 +46,6 @@ namespace BepInEx.Configuration
         }
 
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         /// <summary>The comment line written above the setting in the file.</summary>
         public abstract string ToDescriptionString();
     }
@@ -70,8 +69,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + ValueText.Write(MinValue, typeof(T)) + " to " + ValueText.Write(MaxValue, typeof(T));
