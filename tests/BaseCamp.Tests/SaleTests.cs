@@ -130,6 +130,16 @@ namespace BaseCamp.Tests
                 dir.directory = full.Select((go, i) => leftOut.Contains(i) ? null : go).ToArray();
                 var chest = (GameObject)make.Invoke(null, new object[] { dir });
                 Assert.Equal(layer, chest == null ? -1 : chest.layer);
+                if (layer != 8) continue;
+                // dressed as the tent's chest: one box fitted to its mesh, the four materials in the submeshes' order
+                ShipItem si = chest.GetComponent<ShipItem>();
+                Assert.Equal(("Base Camp - Wall Tent", 2000, 20f, true, false, 32755), (chest.name, si.value, si.mass, si.big, si.sold, chest.GetComponent<SaveablePrefab>().prefabIndex));
+                Assert.NotNull(chest.GetComponent<TentPackageMark>());
+                var box = Assert.IsType<BoxCollider>(Assert.Single(chest.GetComponents<Collider>()));
+                Mesh mesh = chest.GetComponent<MeshFilter>().sharedMesh;
+                Assert.True(Vector3.Distance(mesh.bounds.size, box.size) < 1e-4f && Vector3.Distance(mesh.bounds.center, box.center) < 1e-4f);
+                Assert.Equal(4, mesh.subMeshCount);
+                Assert.Equal(new[] { "wood", "plinth", "iron", "worn edges" }.Select(n => "base camp chest " + n), chest.GetComponent<MeshRenderer>().sharedMaterials.Select(m => m.name));
             }
         }
 
