@@ -43,13 +43,15 @@ namespace BaseCamp.Tests
         {
             var g = new GameRun();
             string output = g.Play("", Acts.Join(Acts.Pitch,
-                "look 500 3 -2.6", "click", "wait 2", "look 499.8 4.12 -2.62", "click",
+                "look 500.3 3 -2.6", "click", "look 500 2.2 0", "look 499.7 3.3 -2.6", "wait 2", "look 499.8 4.12 -2.62", "click",
                 "look 498.35 2.5 1.2", "click", "look 498.35 2.5 1.21", "click",
                 Acts.Wood(0), Acts.Stove, "click", Acts.Wood(1), Acts.Stove, "click", Acts.Wood(2), Acts.Stove, "click",
                 Acts.Wood(3), Acts.Stove, "click", Acts.Roll, "click", "hours 9", "look 500.55 2.61 1.78",
                 "go 500 -4", "go 498.2 -1.5"));
             Assert.Contains("WEATHER: indoors", Acts.After(output, "go 500 -1"));
             Assert.Contains("LOOK: tent flap / let down", Acts.After(output, "click", 1));
+            Assert.Contains("LOOK: tent flap / let down", Acts.After(output, "look 499.7 3.3 -2.6"));   // the other flap
+            Assert.Contains("LOOK: (nothing)", Acts.After(output, "wait 2"));             // rolled up out of the doorway
             Assert.Contains("LOOK: tent flap / let down", Acts.After(output, "look 499.8 4.12 -2.62"));
             Assert.Contains("LOOK: tent flap / roll up", Acts.After(output, "click", 2));
             Assert.Contains("AT: (498.4, 2.7, 1.7)", Acts.After(output, "click", 3));
@@ -89,35 +91,6 @@ namespace BaseCamp.Tests
             Assert.Contains("LOOK: stove (burning: 1 log, this one 2 h 5", Acts.After(output, "look 500.55 2.6 1.8"));
             Assert.Contains("LOOK: stove (cold)", Acts.After(output, "hours 3"));
             Assert.False(g.Save().modData.ContainsKey("BaseCamp.Stove"));
-        }
-
-        [Fact]
-        public void FlapsRollUpAndLetDownTogether()
-        {
-            var g = new GameRun();
-            string output = g.Play("", Acts.Join(Acts.Pitch,
-                "look 500.3 3 -2.6", "click", "look 500 2.2 0", "look 499.7 3.3 -2.6", "wait 2",
-                "look 499.8 4.12 -2.62", "click", "wait 2", "look 500 2.2 0.1", "look 500.3 3.0 -2.6"));
-            Assert.Contains("LOOK: tent flap / roll up", Acts.After(output, "look 500.3 3 -2.6"));
-            Assert.Contains("LOOK: tent flap / let down", Acts.After(output, "click", 1));
-            Assert.Contains("LOOK: tent flap / let down", Acts.After(output, "look 499.7 3.3 -2.6"));   // the other flap
-            Assert.Contains("LOOK: (nothing)", Acts.After(output, "wait 2"));             // rolled up out of the doorway
-            Assert.Contains("LOOK: tent flap / let down", Acts.After(output, "look 499.8 4.12 -2.62"));
-            Assert.Contains("LOOK: tent flap / roll up", Acts.After(output, "click", 2));
-            Assert.Contains("LOOK: tent flap / roll up", Acts.After(output, "look 500.3 3.0 -2.6"));   // both hang again
-        }
-
-        [Fact]
-        public void IndoorsOnlyInsideTheStandingTent()
-        {
-            var g = new GameRun();
-            string output = g.Play("", Acts.Join(Acts.Pitch, "go 500 -4", "go 500 -1.5", Acts.Roll, "click"));
-            Assert.Contains("WEATHER: indoors", Acts.After(output, "go 500 -1"));
-            Assert.Contains("WEATHER: outdoors", Acts.After(output, "go 500 -4"));
-            Assert.Contains("WEATHER: indoors", Acts.After(output, "go 500 -1.5"));
-            string packed = Acts.After(output, "click");
-            Assert.Contains("NOTE: Your tent is packed into its chest.", packed);
-            Assert.Contains("WEATHER: outdoors", packed);                      // the same spot, the tent gone
         }
     }
 }

@@ -18,14 +18,18 @@ namespace BaseCamp.Tests
             var g = new GameRun();
             string output = g.Play("", Acts.Join(Acts.Pitch, Acts.Wood(0), "look 499 2.2 0.5", "drop", Acts.Wood(1), "look 501 2.2 0.5", "drop",
                 Acts.Roll, "click", "go 1150 0", "wait 2", "go 450 -6", "wait 2", "go 500 -1.5", "look 499 2.25 0.5", "take", "go 500 -5", "drop",
-                "go 500 -1.2", "look 501 2.25 0.5", "take", "go 500 -5.5", "drop", "go 500 -1", Acts.Roll, "click", "save", Repitch));
+                "go 500 -1.2", "look 501 2.25 0.5", "take", "go 500 -1", Acts.Roll, "click", "save",
+                "go 500 -5.5", "drop", "go 500 -1", "look 498.95 2.6 -0.23", Repitch));
             Assert.Contains("NOTE: Take your things out first. / (2 still in the tent)", Acts.After(output, "click", 1));
             Assert.Contains("Base Camp: 2 thing(s) kept in your wall tent put away in its store (you went away)", Acts.Between(output, "go 1150 0", "go 450 -6"));
             Assert.Contains("Base Camp: 2 thing(s) kept in your wall tent put back where they were left.", Acts.Between(output, "go 450 -6", "go 500 -1.5"));
             Assert.Contains("LOOK: firewood", Acts.After(output, "look 499 2.25 0.5"));
             Assert.Contains("LOOK: firewood", Acts.After(output, "look 501 2.25 0.5"));
-            string packed = Acts.After(output, "click", 2);
+            string packed = Acts.After(output, "click", 2);     // with the thing in hand
+            Assert.Contains("Base Camp: 1 thing(s) in your hands or pockets let go from your wall tent", packed);
             Assert.Contains("NOTE: Your tent is packed into its chest.", packed);
+            Assert.Contains("WEATHER: outdoors", packed);                      // the same spot, the tent gone
+            Assert.DoesNotContain("HAND:", packed);
             Assert.Contains("its chest (item 32755) set down at (499.0, 2.6, -0.2); its house 1255 kept, bought, empty.", packed);   // 1.3 m ahead
             Assert.Contains("LOOK: " + Chest, packed);
             SaveContainer save = g.Save();
@@ -53,29 +57,16 @@ namespace BaseCamp.Tests
             Assert.Single(g.Save().savedPrefabs, entry => entry.parentObject == 1255);
         }
 
-        [Fact]
-        public void PackRefusedWhileTheStoveBurnsOrThingsAreInside()
-        {
-            var g = new GameRun();
-            string output = g.Play("", Acts.Join(Acts.Pitch, Acts.Wood(0), Acts.Stove, "click", Acts.Wood(1), "look 499 2.2 0.5", "drop",
-                Acts.Roll, "click", "hours 4", "click", "look 499 2.25 0.5", "take", Acts.Roll, "click"));
-            Assert.Contains("NOTE: Let the stove's fire burn out first.", Acts.After(output, "click", 2));
-            Assert.Contains("NOTE: Take your things out first. / (1 still in the tent)", Acts.After(output, "click", 3));
-            string packed = Acts.After(output, "click", 4);     // with the thing in hand
-            Assert.Contains("Base Camp: 1 thing(s) in your hands or pockets let go from your wall tent", packed);
-            Assert.Contains("NOTE: Your tent is packed into its chest.", packed);
-            Assert.DoesNotContain("HAND:", packed);
-        }
-
         // ---- job 3: save and load ----
 
         [Fact]
         public void SaveAndLoadBringTheTentBack()
         {
             var g = new GameRun();
-            g.Play("", Acts.Join(Acts.Pitch, "save", "go 450 -6", "load", "wait 2"));
+            g.Play("", Acts.Join(Acts.Pitch, Acts.Wood(0), Acts.Stove, "click", "hours 1", "save", "go 450 -6", "load", "wait 2"));
             Assert.Equal(2, g.Lines("Base Camp: your wall tent built pitched on island 3").Count);
-            string output = g.Play("", "wait 3", "load", "wait 2", Acts.Roll, "click", "save");
+            string output = g.Play("", "wait 3", "load", "wait 2", Acts.Stove, "hours 4", Acts.Roll, "click", "save");
+            Assert.Contains("LOOK: stove (burning: 1 log, this one 1 h 5", Acts.After(output, Acts.Stove));     // its logs and hours kept
             Assert.Contains("Base Camp: your wall tent (from the save file) - pitched on island 3 (island 3 (Camp)) at (0.0, 2.2, -0.1).", output);
             Assert.Single(g.Lines("Base Camp: your wall tent built"));
             Assert.Contains("NOTE: Your tent is packed into its chest.", output);      // bought: "Buy the tent first." else

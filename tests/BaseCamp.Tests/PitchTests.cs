@@ -10,6 +10,7 @@ using Object = UnityEngine.Object;
 namespace BaseCamp.Tests
 {
     /// <summary>Issue 5 (choosing the tent's place, pitching it), issue 6 (the pitched tent built whole).</summary>
+    [Collection("CampMb.Own")]      // with the chest's source test: both run the plug-in's meshes in this process
     public class PitchTests
     {
         // the chest bought at the Fort, carried onto island 3 (world 500, 0, 0), looking at level land 4 m north
@@ -73,20 +74,11 @@ namespace BaseCamp.Tests
         }
 
         [Fact]
-        public void ThePlaceWrittenToTheSaveIsReadBackAndTheTentBuiltThere()
-        {
-            var g = new GameRun();
-            g.Play("", With(Pitch, "save"));
-            g.Play("", "load", "wait 1");
-            Assert.Single(g.Lines("Base Camp: your wall tent (from the save file) - pitched on island 3 (island 3 (Camp)) at (0.0, 2.2, -0.1)."));
-            Assert.Single(g.Lines("Base Camp: your wall tent built pitched on island 3 (island 3 (Camp)) at (0.0, 2.2, -0.1) - a wall tent"));
-        }
-
-        [Fact]
         public void ThePitchedTentIsBuiltWithFlapsCotStoveAndPackRoll()
         {
             var g = new GameRun();
-            string output = g.Play("", With(Pitch, "look 500 3 -2.6", "go 500 -1", "look 500.55 2.6 1.78", "look 498.35 2.28 0.21", "look 498.35 2.64 1.0"));
+            string output = g.Play("", Acts.Join(Pitch, "look 500 3 -2.6", "go 500 -1", "look 500.55 2.6 1.78", "look 498.35 2.28 0.21", "look 498.35 2.64 1.0",
+                Acts.Wood(0), "look 501 2.2 0.5", "drop", "go 503 0.5", "look 501 2.25 0.5"));
             string built = Assert.Single(g.Lines("Base Camp: your wall tent built pitched on island 3"));
             foreach (string part in new[] { "(2 canvas flaps that roll up, 1 cot - 1 bed; the tent's stove - the game's Aestrin stove (no Better Stoves) (3 parts)",
                 "its chimney 0.6 m over the roof", "its fire following the wood in it (", "crackle 'stove crackle'", "chimney smoke", "one cook place", "its sizzle" })
@@ -95,6 +87,8 @@ namespace BaseCamp.Tests
             List<string> looks = g.Lines("LOOK:");
             foreach (string seen in new[] { "LOOK: tent flap / roll up", "LOOK: stove (cold) / ", "LOOK: Pack the tent into its chest", "LOOK: cot (bed) / click to lie down and sleep" })
                 Assert.Contains(looks, l => l.StartsWith(seen, StringComparison.Ordinal));
+            Assert.Contains("LOOK: firewood", Acts.After(output, "drop"));
+            Assert.DoesNotContain("LOOK:", Acts.After(output, "look 501 2.25 0.5"));      // not seen through the wall from outside
         }
 
         [Fact]

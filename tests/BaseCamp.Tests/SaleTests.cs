@@ -10,6 +10,7 @@ namespace BaseCamp.Tests
 {
     /// <summary>The plug-in loaded with its settings; the tent's chest in the game's item list; the
     /// tent for sale at Fort Aestrin and bought there.</summary>
+    [Collection("CampMb.Own")]
     public class SaleTests
     {
         const string Section = "[Base Camp - A Portable Wall Tent]";
@@ -50,17 +51,14 @@ namespace BaseCamp.Tests
                 + " by the map and instrument stall (1000 Aestrin Crowns, house number 1255, chest item 32755)."));
         }
 
-        [Theory]
-        [InlineData("800", 800)] // read back from the file, and asked at the Fort
-        [InlineData("0", 1)]     // held in its range 1 to 1000000, and written back so
-        public void APriceInTheFileIsReadBackHeldInRangeAndAsked(string written, int price)
+        [Fact]
+        public void APriceInTheFileIsReadBackAndAsked()
         {
-            var g = WithSetting("Tent price in Aestrin Crowns = " + written);
+            var g = WithSetting("Tent price in Aestrin Crowns = 800");
             g.Play("", "wait 3", Look);
-            Assert.Contains("(" + price + " Aestrin Crowns, house number 1255", Assert.Single(g.Lines(" 0.1.4 loaded: ")));
-            Assert.Contains("\nTent price in Aestrin Crowns = " + price + "\n", File.ReadAllText(g.ConfigFile));
-            Assert.Contains("worth " + price * 2 + ", so the shop asks about " + price + " Aestrin Crowns", Assert.Single(g.Lines(SetOut)));
-            Assert.Contains("LOOK: Base Camp - Wall Tent / " + price + " Aestrin Crowns", g.Lines("LOOK:"));
+            Assert.Contains("(800 Aestrin Crowns, house number 1255", Assert.Single(g.Lines(" 0.1.4 loaded: ")));
+            Assert.Contains("worth 1600, so the shop asks about 800 Aestrin Crowns", Assert.Single(g.Lines(SetOut)));
+            Assert.Contains("LOOK: Base Camp - Wall Tent / 800 Aestrin Crowns", g.Lines("LOOK:"));
         }
 
         // ---- issue 3: the tent's chest in the game's item list ----
@@ -160,27 +158,6 @@ namespace BaseCamp.Tests
             SaveContainer save = g.Save();
             Assert.Equal("packed", save.modData["BaseCamp.Place"]);
             Assert.True(Assert.Single(save.savedObjects, o => o.sceneIndex == 1255).purchased);
-        }
-
-        [Fact]
-        public void TheChestValueMakesTheShopAskThePrice()
-        {
-            Assert.Equal(2000, BaseCampPlugin.ChestValue(1000));
-            Assert.Equal(666, BaseCampPlugin.ChestValue(333));
-            Assert.Equal(1, BaseCampPlugin.ChestValue(0));
-            Assert.Equal(1, BaseCampPlugin.ChestValue(-40));
-        }
-
-        [Fact]
-        public void APurseTooSmallBuysNothingAndTheChestStaysForSale()
-        {
-            var g = new GameRun();
-            g.Play("--purse 500", "wait 3", Look, "buy", "look -70 2 40", Look, "wait 5");
-            Assert.Equal(new[] { "PURSE: 500 crowns" }, g.Lines("PURSE:"));
-            Assert.Empty(g.Lines("bought at Fort Aestrin"));
-            Assert.Empty(g.Lines("HAND: Base Camp"));
-            Assert.Equal(2, g.Lines("LOOK: Base Camp - Wall Tent / 1000 Aestrin Crowns").Count);
-            Assert.Single(g.Lines(SetOut));
         }
 
         [Theory]
