@@ -24,11 +24,8 @@ namespace BepInEx
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
             if (meta == null)
                 throw new InvalidOperationException("The plug-in class " + GetType().FullName + " has no [BepInPlugin] attribute.");
-            // The loader records the plug-in before it makes it; a plug-in made some other way gets a record of its own.
-            if (Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info) && info.Instance == null)
-                Info = info;
-            else
-                Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location, Dependencies = GetType().GetCustomAttributes<BepInDependency>() };
+            // The loader records the plug-in before it makes it.
+            Info = Chainloader.PluginInfos[meta.GUID];
             Info.Instance = this;
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true, meta);

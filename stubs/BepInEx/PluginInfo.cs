@@ -7,8 +7,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        /// <summary>The file the plug-in was loaded from.</summary>
-        public string Location { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
 
         public override string ToString() => Metadata.Name + " " + Metadata.Version;

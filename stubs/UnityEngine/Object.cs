@@ -125,7 +125,6 @@ namespace UnityEngine
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject src = original as GameObject ?? (original as Component)?.gameObject;
-            if (src == null) return CloneAsset(original);
             var map = new Dictionary<Object, Object>();
             GameObject g = CloneTree(src, map);
             foreach (var kv in map)
@@ -204,22 +203,6 @@ namespace UnityEngine
                 return n;
             }
             return v;
-        }
-
-        // Assets (meshes, materials, ...): a field copy with its own collections.
-        static Object CloneAsset(Object original)
-        {
-            var copy = (Object)original.MemberwiseClone();
-            copy.Register();
-            copy._name = original._name + "(Clone)";
-            for (Type t = copy.GetType(); t != typeof(Object); t = t.BaseType)
-                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    object v = f.GetValue(copy);
-                    if (v is Array a) f.SetValue(copy, a.Clone());
-                    else if (v is ICollection && v.GetType().IsGenericType) f.SetValue(copy, Activator.CreateInstance(v.GetType(), v));
-                }
-            return copy;
         }
     }
 

@@ -50,7 +50,7 @@ namespace BepInEx.Bootstrap
                     var meta = t == null || t.IsAbstract || !t.IsVisible || !t.IsSubclassOf(typeof(BaseUnityPlugin)) ? null : t.GetCustomAttribute<BepInPlugin>();
                     if (meta == null) continue;
                     if (found.ContainsKey(meta.GUID)) { Log.LogWarning("Skipping [" + meta.Name + " " + meta.Version + "]: another plug-in has the GUID " + meta.GUID); continue; }
-                    found[meta.GUID] = (t, new PluginInfo { Metadata = meta, Location = path, Dependencies = t.GetCustomAttributes<BepInDependency>().ToList() });
+                    found[meta.GUID] = (t, new PluginInfo { Metadata = meta, Dependencies = t.GetCustomAttributes<BepInDependency>().ToList() });
                 }
             }
             Log.LogInfo(found.Count + " plugin" + (found.Count == 1 ? "" : "s") + " to load");

@@ -38,8 +38,6 @@ namespace BepInEx.Configuration
             BoxedValue = v;
         }
 
-        internal abstract void RaiseOwnChanged();
-
         internal void WriteDescription(TextWriter w)
         {
             if (Description.Description != "") w.WriteLine("## " + Description.Description.Replace("\n", "\n## "));
@@ -53,9 +51,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         T _value;
-
-        /// <summary>Fires when Value changes.</summary>
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(configFile, definition, typeof(T), defaultValue, description)
@@ -80,8 +75,6 @@ namespace BepInEx.Configuration
             get => Value;
             set => Value = (T)value;
         }
-
-        internal override void RaiseOwnChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
 
         T Held(T value) => Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
     }

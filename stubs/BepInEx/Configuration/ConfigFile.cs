@@ -115,12 +115,11 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, w.ToString(), new UTF8Encoding(false));
         }
 
-        /// <summary>A bound value changed: the file is written, then the entry's and the file's events fire.</summary>
+        /// <summary>A bound value changed: the file is written, then the file's event fires.</summary>
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
             if (_quiet) return;
             if (SaveOnConfigSet && !_reloading) Save();
-            entry.RaiseOwnChanged();
             SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
         }
 
