@@ -134,12 +134,16 @@ namespace BaseCamp
             if (glow != null) { glow.intensity = glowFull; glow.enabled = on; }
             if (coals != null) foreach (Renderer r in coals) if (r != null) r.enabled = on;
             if (logs != null) for (int i = 0; i < logs.Length; i++) if (logs[i] != null) logs[i].SetActive(on && i < n);
-            if (crackle != null)
-            {
-                if (on) { crackle.enabled = true; crackle.volume = crackleFull; if (!crackle.isPlaying) crackle.Play(); }
-                else { crackle.Stop(); crackle.volume = 0f; crackle.enabled = false; }
-            }
+            Sound(crackle, on, crackleFull);
             if (smoke != null) { ParticleSystem.EmissionModule se = smoke.emission; se.rateOverTime = on ? smokeMaxEm : 0f; }
+        }
+
+        /// <summary>A sound switched on and playing at volume, or stopped and switched off.</summary>
+        internal static void Sound(AudioSource a, bool on, float volume)
+        {
+            if (a == null) return;
+            if (on) { a.enabled = true; a.volume = volume; if (!a.isPlaying) a.Play(); }
+            else if (a.enabled) { a.Stop(); a.volume = 0f; a.enabled = false; }
         }
     }
 
@@ -236,11 +240,7 @@ namespace BaseCamp
                 if (_left <= 0f) { _logs--; _left = _logs > 0 ? HoursPerLog : 0f; }
             }
             bool cooking = burnt > 0f && cook != null && cook.Cook(burnt);
-            if (sizzle != null)
-            {
-                if (cooking) { sizzle.enabled = true; sizzle.volume = SizzleVolume; if (!sizzle.isPlaying) sizzle.Play(); }
-                else if (sizzle.enabled) { sizzle.Stop(); sizzle.volume = 0f; sizzle.enabled = false; }
-            }
+            CampStoveBurn.Sound(sizzle, cooking, SizzleVolume);
             if (burn != null) burn.Show(_logs);
             Write();
         }

@@ -90,14 +90,7 @@ namespace BaseCamp
         /// <summary>The mesh of everything added, recorded in CampMb.Own when that is set.</summary>
         public Mesh Mesh(string name)
         {
-            var m = new Mesh { name = name };
-            m.SetVertices(_v);
-            m.SetNormals(_n);
-            m.SetUVs(0, _uv);
-            m.SetTriangles(_t, 0);
-            m.RecalculateBounds();
-            if (BaseCampPlugin.CampMb.Own != null) BaseCampPlugin.CampMb.Own.Add(m);
-            return m;
+            return BaseCampPlugin.CampMb.MeshOf(name, _v, _n, _uv, _t);
         }
 
         // A wooden face: the grain as it lies in the face, or across an end-grain face the

@@ -253,11 +253,7 @@ namespace BaseCamp
             if (mesh != null)
             {
                 mesh.Clear();
-                mesh.SetVertices(_v);
-                mesh.SetNormals(_n);
-                mesh.SetUVs(0, _uv);
-                mesh.SetTriangles(_tri, 0);
-                mesh.RecalculateBounds();
+                BaseCampPlugin.CampMb.Fill(mesh, _v, _n, _uv, _tri);
             }
             if (box != null)
             {

@@ -101,13 +101,26 @@ namespace BaseCamp
             /// <summary>The mesh of everything added so far, recorded in Own when it is set.</summary>
             public UnityEngine.Mesh Mesh(string name)
             {
-                var m = new UnityEngine.Mesh { name = name };
-                m.SetVertices(_v);
-                m.SetNormals(_n);
-                m.SetUVs(0, _uv);
-                m.SetTriangles(_t, 0);
-                m.RecalculateBounds();
+                return MeshOf(name, _v, _n, _uv, _t);
+            }
+
+            /// <summary>A new mesh of these vertices, normals, UVs and triangles, recorded in Own
+            /// when it is set.</summary>
+            internal static UnityEngine.Mesh MeshOf(string name, List<Vector3> v, List<Vector3> n, List<Vector2> uv, List<int> t)
+            {
+                UnityEngine.Mesh m = Fill(new UnityEngine.Mesh { name = name }, v, n, uv, t);
                 if (Own != null) Own.Add(m);
+                return m;
+            }
+
+            /// <summary>Sets m's vertices, normals, UVs and triangles, and fits its bounds.</summary>
+            internal static UnityEngine.Mesh Fill(UnityEngine.Mesh m, List<Vector3> v, List<Vector3> n, List<Vector2> uv, List<int> t)
+            {
+                m.SetVertices(v);
+                m.SetNormals(n);
+                m.SetUVs(0, uv);
+                m.SetTriangles(t, 0);
+                m.RecalculateBounds();
                 return m;
             }
 
