@@ -132,7 +132,9 @@ namespace BaseCamp
                 if (o != null) UnityEngine.Object.Destroy(o);
             }
             _campOwn.Clear();
-            if (_ctRoot != null) UnityEngine.Object.Destroy(_ctRoot);
+            // Switched off first: Destroy waits for the frame's end, and till then its colliders
+            // would stop a ray cast this frame (the packed chest set down on them).
+            if (_ctRoot != null) { _ctRoot.SetActive(false); UnityEngine.Object.Destroy(_ctRoot); }
             _ctRoot = null; _ctRootFor = ""; _ctTent = null;
         }
 

@@ -19,7 +19,7 @@ namespace BaseCamp.Tests
             string output = g.Play("", Acts.Join(Acts.Pitch, Acts.Wood(0), "look 499 2.2 0.5", "drop", Acts.Wood(1), "look 501 2.2 0.5", "drop",
                 Acts.Roll, "click", "go 1150 0", "wait 2", "go 450 -6", "wait 2", "go 500 -1.5", "look 499 2.25 0.5", "take", "go 500 -5", "drop",
                 "go 500 -1.2", "look 501 2.25 0.5", "take", "go 500 -1", Acts.Roll, "click", "save",
-                "go 500 -5.5", "drop", "go 500 -1", "look 498.95 2.6 -0.23", Repitch));
+                "go 500 -5.5", "drop", "go 500 -1", "look 498.95 2.6 -0.23", Repitch, "go 499 -1.2", Acts.Roll, "click"));
             Assert.Contains("NOTE: Take your things out first. / (2 still in the tent)", Acts.After(output, "click", 1));
             Assert.Contains("Base Camp: 2 thing(s) kept in your wall tent put away in its store (you went away)", Acts.Between(output, "go 1150 0", "go 450 -6"));
             Assert.Contains("Base Camp: 2 thing(s) kept in your wall tent put back where they were left.", Acts.Between(output, "go 450 -6", "go 500 -1.5"));
@@ -37,6 +37,8 @@ namespace BaseCamp.Tests
             Assert.True(save.savedObjects.Single(entry => entry.sceneIndex == 1255).purchased);
             Assert.Contains("HAND: Base Camp - Wall Tent", Acts.After(output, "take", 5));
             Assert.Equal(2, g.Lines("Base Camp: your wall tent pitched -").Count);
+            // packed from beside the cot: the chest on the ground, not on the tent's head room
+            Assert.Contains("set down at (498.5, 2.6, -0.0)", Acts.After(output, "click", 3));
         }
 
         [Fact]
