@@ -17,7 +17,6 @@ namespace BaseCamp
 
         internal static BaseCampPlugin Instance;
         internal static ManualLogSource Log;
-        const string C = Name;
         internal const string ItemName = "Base Camp - Wall Tent";
         internal const int DefaultCrowns = 1000; // the tent's sale price in crowns
         const float CrownStartRate = 0.5f; // the shop's price: the item's value times this - value 2000 for the tent's 1000 crowns
@@ -81,7 +80,7 @@ namespace BaseCamp
         {
             Instance = this;
             Log = Logger;
-            BindTent(C);
+            BindTent(Name);
             AlsatraShared.IndoorWeather.Ensure(gameObject, s => Logger.LogInfo("Base Camp: " + s));
             try
             {
@@ -133,7 +132,7 @@ namespace BaseCamp
             {
                 Logger.LogWarning("Base Camp: the patches were not fitted - " + e.Message);
             }
-            Logger.LogInfo(C + " " + Version + " loaded: the wall tent in its chest '" + ItemName + "'"
+            Logger.LogInfo(Name + " " + Version + " loaded: the wall tent in its chest '" + ItemName + "'"
                 + ", for sale at Fort Aestrin by the map and instrument stall (" + _ctPrice.Value + " Aestrin Crowns, house number " + _ctNumberCfg.Value + ", chest item " + TentPackageNumber
                 + ").");
         }
