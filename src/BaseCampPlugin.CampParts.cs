@@ -415,10 +415,10 @@ namespace BaseCamp
                     main.scalingMode = ParticleSystemScalingMode.Local;
                     main.startLifetime = new ParticleSystem.MinMaxCurve(5.0f, 8.0f);
                     main.startSpeed = new ParticleSystem.MinMaxCurve(0.35f, 0.6f);
-                    main.startSize = new ParticleSystem.MinMaxCurve(TentFly, 0.45f);
+                    main.startSize = new ParticleSystem.MinMaxCurve(0.25f, 0.45f);
                     main.gravityModifier = 0f;
                     main.maxParticles = 200;
-                    main.startColor = new ParticleSystem.MinMaxGradient(new Color(0.30f, 0.30f, 0.31f), new Color(TentDoorHalf, TentDoorHalf, 0.57f));
+                    main.startColor = new ParticleSystem.MinMaxGradient(new Color(0.30f, 0.30f, 0.31f), new Color(0.55f, 0.55f, 0.57f));
                     var shape = ps.shape;
                     shape.enabled = true;
                     shape.shapeType = ParticleSystemShapeType.Cone;

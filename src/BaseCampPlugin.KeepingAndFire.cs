@@ -16,7 +16,7 @@ namespace BaseCamp
         //==========================================================================
 
         // Moves an item back onto its own rigidbody when the two have drifted apart
-        // by more than the tent's tolerance; true when it was moved.
+        // by half a metre or more; true when it was moved.
         private static bool AtItsBody(ShipItem it)
         {
             try
@@ -26,9 +26,8 @@ namespace BaseCamp
                 if (body == null) return false;
                 Vector3 bodyPos = body.transform.position;
                 Vector3 itemPos = it.transform.position;
-                // TentFly is compared with a squared distance, so it holds a squared length. A
-                // tolerance of 0.5 m would be stored as 0.25.
-                if ((bodyPos - itemPos).sqrMagnitude < TentFly) return false;
+                // The squared distance is compared, so 0.25 is a tolerance of 0.5 m.
+                if ((bodyPos - itemPos).sqrMagnitude < 0.25f) return false;
                 it.transform.position = bodyPos;
                 return true;
             }

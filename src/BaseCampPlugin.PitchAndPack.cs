@@ -162,7 +162,7 @@ namespace BaseCamp
                     if (_sh == null) _sh = Shader.Find("Standard");
                 }
                 _cOak = CampMat("oak", CampTex(TentChestWood(128, 7101)), new Color(0.95f, 0.92f, 0.88f), 0.06f);
-                _cIron = CampMat("iron", CampTex(CampMottled(64, new Color32(60, 60, 62, 255), 6f, 5, 9311, 0.02f)), Color.white, TentFly);
+                _cIron = CampMat("iron", CampTex(CampMottled(64, new Color32(60, 60, 62, 255), 6f, 5, 9311, 0.02f)), Color.white, 0.25f);
                 _cCanvas = CampMat("canvas", CampTex(CampCanvas(128, 7131)), Color.white, 0.02f);
                 _cStone = CampMat("stone", CampTex(CampMottled(64, new Color32(140, 136, 128, 255), 10f, 6, 7141, 0.05f)), Color.white, 0.05f);
                 _cRope = CampMat("rope", CampTex(CampMottled(32, new Color32(150, 128, 96, 255), 6f, 4, 9401, 0.02f)), Color.white, 0.02f);

@@ -75,7 +75,7 @@ public partial class BaseCampPlugin
             bCol.center = tCol.center;
             bCol.size = Vector3.Scale(tCol.size, new Vector3(lb.x / Mathf.Max(0.0001f, st.x), lb.y / Mathf.Max(0.0001f, st.y), lb.z / Mathf.Max(0.0001f, st.z)));
         }
-        else { bCol.center = Vector3.zero; bCol.size = new Vector3(TentFly, 0.12f, TentFly); }
+        else { bCol.center = Vector3.zero; bCol.size = new Vector3(0.25f, 0.12f, 0.25f); }
         var trig = place.AddComponent<StoveCookTrigger>(); trig.stove = fire; trig.smoking = false;
         // This trigger is the stove's only slot.
         fire.slots = new StoveCookTrigger[] { trig };             // its cook places
@@ -298,7 +298,7 @@ public partial class BaseCampPlugin
         // Poles: the ridge pole, and two uprights under it.
         CampMb wood = Oak4();
         wood.Log(V(0, 2.7f, -halfLong - 0.1f), V(0, 2.7f, halfLong + 0.1f), 0.04f, 8, null);
-        foreach (float z in new[] { -halfLong + TentFly, halfLong - 0.35f }) wood.Log(V(0, 0, z), V(0, 2.7f, z), 0.04f, 8, null);
+        foreach (float z in new[] { -halfLong + 0.25f, halfLong - 0.35f }) wood.Log(V(0, 0, z), V(0, 2.7f, z), 0.04f, 8, null);
         // its guy ropes: three along each side, from the fly's edge to a stake
         CampMb lines = new CampMb(0.5f);
         CampMb stakes = Oak4();
@@ -310,7 +310,7 @@ public partial class BaseCampPlugin
                 Vector3 peg = V(side * (half + TentFly), eave, z), knock = V(side * (half + 1.35f), 0.15f, z);
                 lines.Log(peg, knock, 0.008f, 4, null);
                 // the stake, knocked into the ground
-                stakes.Timber(V(knock.x - TcT, -0.25f, knock.z - TcT), V(knock.x + TcT, TcY1, knock.z + TcT));
+                stakes.Timber(V(knock.x - 0.025f, -0.25f, knock.z - 0.025f), V(knock.x + 0.025f, 0.22f, knock.z + 0.025f));
             }
         wood.Make(F, "poles", _cOak);
         lines.Make(F, "guy ropes", _cRope);
@@ -325,7 +325,7 @@ public partial class BaseCampPlugin
             {
                 var fRoot = new GameObject("tent flap (" + (side < 0 ? "west" : "east") + ")").transform;
                 fRoot.SetParent(F, false);
-                fRoot.localPosition = V(side * TentDoorHalf, TentDoorTop, halfLong + (side < 0 ? TcSkirt : 0.014f));
+                fRoot.localPosition = V(side * TentDoorHalf, TentDoorTop, halfLong + (side < 0 ? 0.022f : 0.014f));
                 float wS = 0.58f, lenS = 1.9200001f;
                 Mesh msh = new Mesh { name = "base camp tent flap" }; msh.MarkDynamic(); _campOwn.Add(msh);
                 var fGo = new GameObject("tent flap");
@@ -341,10 +341,10 @@ public partial class BaseCampPlugin
                 // the ties: two wraps round the roll
                 CampMb ties = new CampMb(0.5f);
                 float rr = CampFlapRoll.RollRadius(lenS), rise = -0.03f;
-                foreach (float along in new[] { TcY1, 0.78f })
+                foreach (float along in new[] { 0.22f, 0.78f })
                 {
                     float near = -side * wS * along;
-                    ties.Log(V(near - TcLip, rise, rr), V(near + TcLip, rise, rr), rr + 0.006f, 12, null);
+                    ties.Log(V(near - 0.012f, rise, rr), V(near + 0.012f, rise, rr), rr + 0.006f, 12, null);
                 }
                 {
                     GameObject lash = ties.Make(fGo.transform, "flap ties", _cRope);
@@ -369,11 +369,11 @@ public partial class BaseCampPlugin
         float x0 = half - 0.85f, x1 = x0 + 0.7f, zBack = -halfLong + 0.35f, zFront = zBack + 1.9f;
         foreach (float x in new[] { x0, x1 - 0.05f })
             foreach (float z in new[] { zBack, zFront - 0.05f }) cot.Timber(V(x, 0, z), V(x + 0.05f, 0.42f, z + 0.05f));
-        cot.Timber(V(x0, TcZ, zBack), V(x0 + 0.05f, 0.44f, zFront));
-        cot.Timber(V(x1 - 0.05f, TcZ, zBack), V(x1, 0.44f, zFront));
+        cot.Timber(V(x0, 0.38f, zBack), V(x0 + 0.05f, 0.44f, zFront));
+        cot.Timber(V(x1 - 0.05f, 0.38f, zBack), V(x1, 0.44f, zFront));
         bedding.Box(V(x0 + 0.05f, 0.4f, zBack + 0.02f), V(x1 - 0.05f, 0.43f, zFront - 0.02f));
         // The bed is counted with no check on this call's result.
-        CampBedAt(F, "cot (bed)", V(x0, TgEvery, zBack), V(x1, 0.44f, zFront), V(0f, 0.14f, -0.65f), 0f);
+        CampBedAt(F, "cot (bed)", V(x0, 0.2f, zBack), V(x1, 0.44f, zFront), V(0f, 0.14f, -0.65f), 0f);
         beds++;
         cot.Make(F, "cot", _cOak);
         bedding.Make(F, "cot canvas", _cCanvas);
@@ -384,7 +384,7 @@ public partial class BaseCampPlugin
             // The stove stands 5 cm up, on top of the 5 cm hearth, at x -0.55 and z -1.88.
             Vector3 sc = V(-0.55f, 0.05f, -halfLong + 0.62f);
             CampMb hearth = new CampMb(1.2f); float s = 0.3f;
-            hearth.Box(V(sc.x - s, 0, sc.z - TcZ), V(sc.x + s, 0.05f, sc.z + TcZ));
+            hearth.Box(V(sc.x - s, 0, sc.z - 0.38f), V(sc.x + s, 0.05f, sc.z + 0.38f));
             hearth.Make(F, "hearth stone", _cStone);
             // At the stove's x of -0.55, this gives TentRidge minus about 0.38 m.
             stoveLine = CampStoveLook(F, "the tent's stove", 32701, sc, 180f, p => TentRidge - slope * Mathf.Abs(p.x), false, true);   // the roof's height over each point

@@ -85,18 +85,18 @@ namespace BaseCamp
                     {
                         float p = vs * 0.3828f;
                         worn.Face(new[] {
-                            new Vector3(side * 0.5f, z - TcSkirt, p), new Vector3(side * 0.475f, z - 0.013f, p),
-                            new Vector3(side * 0.475f, z + 0.013f, p), new Vector3(side * 0.5f, z + TcSkirt, p)
-                        }, new Vector3(0f, 0f, vs), Vector3.up, Vector3.right, 1.2f, TentFly, seg());
+                            new Vector3(side * 0.5f, z - 0.022f, p), new Vector3(side * 0.475f, z - 0.013f, p),
+                            new Vector3(side * 0.475f, z + 0.013f, p), new Vector3(side * 0.5f, z + 0.022f, p)
+                        }, new Vector3(0f, 0f, vs), Vector3.up, Vector3.right, 1.2f, 0.25f, seg());
                     }
 
                     foreach (float y in new[] { -0.1f, 0f, 0.1f })
                     {
                         float x = side * 0.5018f, zz = vs * TcZ, inner = vs * 0.355f;
                         worn.Face(new[] {
-                            new Vector3(x, y - 0.013f, zz), new Vector3(x, y - TcSkirt, inner),
-                            new Vector3(x, y + TcSkirt, inner), new Vector3(x, y + 0.013f, zz)
-                        }, new Vector3(side, 0f, 0f), Vector3.up, Vector3.forward, 1.2f, TentFly, seg());
+                            new Vector3(x, y - 0.013f, zz), new Vector3(x, y - 0.022f, inner),
+                            new Vector3(x, y + 0.022f, inner), new Vector3(x, y + 0.013f, zz)
+                        }, new Vector3(side, 0f, 0f), Vector3.up, Vector3.forward, 1.2f, 0.25f, seg());
                     }
                 }
 
