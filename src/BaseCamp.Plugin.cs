@@ -24,7 +24,7 @@ namespace BaseCamp
         int _notes;
 
         // the tent's chest: its sizes
-        private const float TcX = 0.50f, TcY0 = -0.29f, TcY1 = 0.22f, TcZ = 0.38f, TcT = 0.025f; // x width, y bottom..top, z depth
+        private const float TcX = 0.50f, TcY0 = -0.29f, TcY1 = 0.22f, TcZ = 0.38f, TcT = 0.025f; // x half width, y bottom..top, z half depth
         private const float TcLidY0 = 0.19f, TcLidY1 = 0.28f, TcLidTop = 0.315f; // the lid: rim bottom, its top rim, the crown's top
         private const float TcSkirt = 0.022f, TcLip = 0.012f;
         private const float TcFoot = -0.345f, TcPlinth = -0.195f, TcPlinthOut = 0.028f; // the feet's lowest point, the plinth's bottom, and its outset to each side
@@ -90,7 +90,7 @@ namespace BaseCamp
                 {
                     // Priority 800 is Harmony's First, so this prefix runs ahead of prefixes with
                     // a lower priority.
-                    h.Patch(pre, prefix: new HarmonyMethod(typeof(BaseCampPlugin), "BeforeLoadGame") { priority = 800 });
+                    h.Patch(pre, prefix: new HarmonyMethod(typeof(BaseCampPlugin), "BeforeLoadGame") { priority = Priority.First });
                 }
                 else
                 {

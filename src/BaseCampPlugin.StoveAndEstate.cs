@@ -293,7 +293,7 @@ public partial class BaseCampPlugin
         float gable2 = TentWall + (half - TentDoorHalf) * slope;   // the doorway's edge reaches the roof
         foreach (float side in new[] { -1f, 1f })
             fold(new[] { V(side * half, 0.02f, halfLong), V(side * TentDoorHalf, 0.02f, halfLong), V(side * TentDoorHalf, gable2, halfLong), V(side * half, TentWall, halfLong) }, Vector3.forward, Vector3.right);
-        fold(new[] { V(-0.55f, TentDoorTop, halfLong), V(TentDoorHalf, TentDoorTop, halfLong), V(TentDoorHalf, gable2, halfLong), V(0, TentRidge, halfLong), V(-0.55f, gable2, halfLong) }, Vector3.forward, Vector3.right);
+        fold(new[] { V(-TentDoorHalf, TentDoorTop, halfLong), V(TentDoorHalf, TentDoorTop, halfLong), V(TentDoorHalf, gable2, halfLong), V(0, TentRidge, halfLong), V(-TentDoorHalf, gable2, halfLong) }, Vector3.forward, Vector3.right);
         cv.Make(F, "canvas", _cCanvas);
         // Poles: the ridge pole, and two uprights under it.
         CampMb wood = Oak4();
@@ -404,7 +404,7 @@ public partial class BaseCampPlugin
         _ctTent = F;
         // TentItemsTick waits a second after this before putting things back.
         _ctBuiltAt = Time.time;
-        return "a wall tent " + TentW.ToString("F1") + " x " + 5f.ToString("F1") + " m (" + flapped + " canvas flaps that roll up, 1 cot - " +
+        return "a wall tent " + TentW.ToString("F1") + " x " + TentD.ToString("F1") + " m (" + flapped + " canvas flaps that roll up, 1 cot - " +
             beds + " bed; " + stoveLine + ")";
     }
     // ---------- the tent's place ----------

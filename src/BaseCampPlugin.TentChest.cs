@@ -45,7 +45,7 @@ namespace BaseCamp
             // neighbouring boards sit at slightly different depths.
             Func<float> slat = () => board % 3 == 0 ? 0.002f : (board % 3 == 1 ? 0f : 0.001f);
 
-            pine.Block(new Vector3(-0.5f, -0.31f, -0.38f), new Vector3(0.5f, TcY0, TcZ), seg(), worn);
+            pine.Block(new Vector3(-TcX, -0.31f, -TcZ), new Vector3(TcX, TcY0, TcZ), seg(), worn);
             // Three heights give two board rows on each face: TcY0 to -0.04, then -0.04 to TcY1.
             float[] yv = { TcY0, -0.04f, TcY1 };
             foreach (float side in new[] { 1f, -1f })
@@ -56,8 +56,8 @@ namespace BaseCamp
                     float yA = yv[b], yB = yv[b + 1];
                     pine.Slab(
                         new[] {
-                            new Vector3(-0.5f, yA, side * (TcZ + o)), new Vector3(0.5f, yA, side * (TcZ + o)),
-                            new Vector3(0.5f, yB, side * (TcZ + o)), new Vector3(-0.5f, yB, side * (TcZ + o))
+                            new Vector3(-TcX, yA, side * (TcZ + o)), new Vector3(TcX, yA, side * (TcZ + o)),
+                            new Vector3(TcX, yB, side * (TcZ + o)), new Vector3(-TcX, yB, side * (TcZ + o))
                         },
                         new Vector3(0f, 0f, -side), TcT + o, Vector3.right, uv, worn);
                 }
@@ -72,8 +72,8 @@ namespace BaseCamp
                     float n = 0.355f;
                     pine.Slab(
                         new[] {
-                            new Vector3(side * (0.5f + o), yA, -n), new Vector3(side * (0.5f + o), yA, n),
-                            new Vector3(side * (0.5f + o), yB, n), new Vector3(side * (0.5f + o), yB, -n)
+                            new Vector3(side * (TcX + o), yA, -n), new Vector3(side * (TcX + o), yA, n),
+                            new Vector3(side * (TcX + o), yB, n), new Vector3(side * (TcX + o), yB, -n)
                         },
                         new Vector3(-side, 0f, 0f), TcT + o, Vector3.forward, uv, worn);
                 }
@@ -85,8 +85,8 @@ namespace BaseCamp
                     {
                         float p = vs * 0.3828f;
                         worn.Face(new[] {
-                            new Vector3(side * 0.5f, z - 0.022f, p), new Vector3(side * 0.475f, z - 0.013f, p),
-                            new Vector3(side * 0.475f, z + 0.013f, p), new Vector3(side * 0.5f, z + 0.022f, p)
+                            new Vector3(side * TcX, z - 0.022f, p), new Vector3(side * 0.475f, z - 0.013f, p),
+                            new Vector3(side * 0.475f, z + 0.013f, p), new Vector3(side * TcX, z + 0.022f, p)
                         }, new Vector3(0f, 0f, vs), Vector3.up, Vector3.right, 1.2f, 0.25f, seg());
                     }
 
@@ -205,14 +205,14 @@ namespace BaseCamp
                 {
                     // Handle plates stand 5.5 mm off the ±0.5 side faces, the same offset the
                     // plinth plates use.
-                    float fz = sx * (0.5f + 0.0015f + 0.004f);
+                    float fz = sx * (TcX + 0.0015f + 0.004f);
                     iron.Slab(
                         new[] {
                             new Vector3(fz, 0.040f, az - 0.05f), new Vector3(fz, 0.040f, az + 0.05f),
                             new Vector3(fz, 0.088f, az + 0.05f), new Vector3(fz, 0.088f, az - 0.05f)
                         },
                         new Vector3(-sx, 0f, 0f), 0.004f, Vector3.up, seg(), null);
-                    float fin = sx * (0.5f + 0.0015f + 0.004f);
+                    float fin = sx * (TcX + 0.0015f + 0.004f);
                     float side = sx * 0.5145f;
                     float[] finZ = { -0.043f, 0.043f };
                     foreach (float off in finZ)
