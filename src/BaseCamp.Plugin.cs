@@ -85,12 +85,12 @@ namespace BaseCamp
             try
             {
                 var h = new Harmony(Guid);
-                var pre = AccessTools.Method(typeof(SaveLoadManager), "LoadGame");
-                if (pre != null)
+                var loadGame = AccessTools.Method(typeof(SaveLoadManager), "LoadGame");
+                if (loadGame != null)
                 {
                     // Priority 800 is Harmony's First, so this prefix runs ahead of prefixes with
                     // a lower priority.
-                    h.Patch(pre, prefix: new HarmonyMethod(typeof(BaseCampPlugin), "BeforeLoadGame") { priority = Priority.First });
+                    h.Patch(loadGame, prefix: new HarmonyMethod(typeof(BaseCampPlugin), "BeforeLoadGame") { priority = Priority.First });
                 }
                 else
                 {
@@ -151,7 +151,6 @@ namespace BaseCamp
             // Bumped before anything else, so it changes on every load even when the steps after
             // it fail.
             TowerFireplace.LoadEpoch++;
-            SaveContainer f;
             try
             {
                 AlsatraShared.SaveBlock.EnsureTable();
@@ -169,7 +168,7 @@ namespace BaseCamp
             }
             // The save file is read before the game loads it, so the tent's place is known before
             // the game reads the save.
-            f = null;
+            SaveContainer f = null;
             if (Instance != null)
             {
                 try
@@ -428,7 +427,7 @@ namespace BaseCamp
         private static string FsSpotCheck(Vector3 p, Quaternion turn, float floorY, out RaycastHit ground)
         {
             ground = default(RaycastHit);
-            var latest = false;
+            var found = false;
             // The ray starts 1.2 m above the spot and runs 4 m, so it reaches ground down to 2.8 m
             // below it. Items, loose rigidbodies and the player are passed over. RaycastAll gives
             // no order, so the nearest hit is searched for.
@@ -439,13 +438,13 @@ namespace BaseCamp
                 {
                     continue;
                 }
-                if (!latest || h.distance < ground.distance)
+                if (!found || h.distance < ground.distance)
                 {
                     ground = h;
-                    latest = true;
+                    found = true;
                 }
             }
-            if (!latest)
+            if (!found)
             {
                 return "no ground found under it";
             }
@@ -461,8 +460,8 @@ namespace BaseCamp
             // The box's centre is 0.43 m up and its half sizes are 0.55, 0.32 and 0.43. That makes
             // a 1.1 by 0.64 by 0.86 m box running from 0.11 to 0.75 m above the ground.
             var mid = ground.point + turn * new Vector3(0f, 0.43f, 0f); // a box about the chest's size, above the ground
-            var e2 = new Vector3(0.55f, 0.32f, 0.43f);
-            foreach (var c in Physics.OverlapBox(mid, e2, turn, ~0, QueryTriggerInteraction.Ignore))
+            var halfSize = new Vector3(0.55f, 0.32f, 0.43f);
+            foreach (var c in Physics.OverlapBox(mid, halfSize, turn, ~0, QueryTriggerInteraction.Ignore))
             {
                 if (c == null || c == ground.collider || c.GetComponentInParent<CharacterController>() != null || c.GetComponentInParent<ShipItem>() != null
                     || c.GetComponentInParent<ItemRigidbody>() != null)
@@ -495,12 +494,12 @@ namespace BaseCamp
             {
                 return;
             }
-            var park = FloatingOriginManager.instance.transform.Find(FortIslandName);
-            if (park == null)
+            var island = FloatingOriginManager.instance.transform.Find(FortIslandName);
+            if (island == null)
             {
                 return;
             }
-            foreach (var sp in park.GetComponentsInChildren<ShopItemSpawner>(true))
+            foreach (var sp in island.GetComponentsInChildren<ShopItemSpawner>(true))
             {
                 if (sp == null || sp.itemPrefab == null)
                 {
@@ -510,7 +509,7 @@ namespace BaseCamp
                 {
                     continue;
                 }
-                if (sp.transform.parent != park)
+                if (sp.transform.parent != island)
                 {
                     continue;
                 }
@@ -521,7 +520,7 @@ namespace BaseCamp
                     continue;
                 }
                 var was = sp.transform.position;
-                var fwd = park.TransformDirection(Vector3.back); // out toward the street, away from the shop's side
+                var fwd = island.TransformDirection(Vector3.back); // out toward the street, away from the shop's side
                 fwd.y = 0f;
                 // When the island's back points straight up or down, the world's back is used
                 // instead.
@@ -532,26 +531,26 @@ namespace BaseCamp
                 fwd.Normalize();
                 sp.transform.position = was + fwd * FsRackMove;
                 var tr = Traverse.Create(sp);
-                ShipItem sold = null;
+                ShipItem cradle = null;
                 try
                 {
-                    sold = tr.Field("item").GetValue<ShipItem>();
+                    cradle = tr.Field("item").GetValue<ShipItem>();
                 }
                 catch (Exception)
                 {
                 }
-                var cradles = false;
+                var tookBack = false;
                 // A cradle still on display is taken off the shop's list and destroyed. The
                 // spawner's fields are then cleared so it sets out a new cradle at its new place.
                 // A sold or held cradle is left alone.
-                if (sold != null && !sold.sold && sold.held == null)
+                if (cradle != null && !cradle.sold && cradle.held == null)
                 {
                     try
                     {
-                        var area = Traverse.Create(sold).Field("shopArea").GetValue<ShopArea>();
+                        var area = Traverse.Create(cradle).Field("shopArea").GetValue<ShopArea>();
                         if (area != null && area.itemsForSale != null)
                         {
-                            area.itemsForSale.Remove(sold);
+                            area.itemsForSale.Remove(cradle);
                         }
                     }
                     catch (Exception)
@@ -559,11 +558,11 @@ namespace BaseCamp
                     }
                     try
                     {
-                        sold.DestroyItem();
+                        cradle.DestroyItem();
                     }
                     catch (Exception)
                     {
-                        UnityEngine.Object.Destroy(sold.gameObject);
+                        UnityEngine.Object.Destroy(cradle.gameObject);
                     }
                     try
                     {
@@ -574,11 +573,11 @@ namespace BaseCamp
                     catch (Exception)
                     {
                     }
-                    cradles = true;
+                    tookBack = true;
                 }
                 _fsRackMoved = sp;
                 Logger.LogInfo("Base Camp: Lilith's Furniture's barrel cradle (its spawner on the spot where the tent's chest is now sold) moved " + FsRackMove.ToString("F1") + " m toward the street: world " + was.ToString("F2") + " to " + sp.transform.position.ToString("F2")
-                    + (cradles ? "; the cradle it had set out taken back - it sets out another at the new place" : sold != null ? "; its cradle left where it is (sold or in someone's hands)" : "") + ".");
+                    + (tookBack ? "; the cradle it had set out taken back - it sets out another at the new place" : cradle != null ? "; its cradle left where it is (sold or in someone's hands)" : "") + ".");
                 return;
             }
         }

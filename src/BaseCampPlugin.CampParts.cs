@@ -51,7 +51,7 @@ namespace BaseCamp
 
         private Texture2D CampTex(Texture2D t) { _campOwn.Add(t); return t; }
 
-        private static CampMb Oak4()
+        private static CampMb OakMb()
         {
             return new CampMb(0.50f, 2.0f, true);
         }
@@ -237,7 +237,7 @@ namespace BaseCamp
                 if (r == null || !r.enabled) continue;
                 MeshFilter mf = r.GetComponent<MeshFilter>();
                 if (mf == null || mf.sharedMesh == null) continue;
-                string path = r.gameObject.name.ToLowerInvariant();
+                string nm = r.gameObject.name.ToLowerInvariant();
                 bool moving = false;
                 // Parts under an inactive object or under a cook or fuel trigger are the model's
                 // moving or hidden parts and are not copied.
@@ -245,8 +245,8 @@ namespace BaseCamp
                     if (!w.gameObject.activeSelf || w.GetComponent<StoveCookTrigger>() != null || w.GetComponent<StoveFuelTrigger>() != null)
                     { moving = true; break; }
                 // These name filters look at the renderer's own object name only.
-                if (moving || path.Contains("coal") || path.Contains("_col") || path.Contains("cap")
-                    || path.Contains("rail") || path.Contains("glow") || path.Contains("smoke")) continue;
+                if (moving || nm.Contains("coal") || nm.Contains("_col") || nm.Contains("cap")
+                    || nm.Contains("rail") || nm.Contains("glow") || nm.Contains("smoke")) continue;
                 // This is the part's pose relative to the prefab's root, so the copy keeps the
                 // model's layout wherever the prefab itself sits.
                 Matrix4x4 m = inv * r.transform.localToWorldMatrix;
@@ -270,7 +270,7 @@ namespace BaseCamp
                 }
                 // A part named like a pipe stays out of the body box and drives the chimney. If
                 // several match, the last one wins.
-                if (path.Contains("pipe")) { pipe = ch.transform; pipeB = pb; }
+                if (nm.Contains("pipe")) { pipe = ch.transform; pipeB = pb; }
                 else if (!haveBody) { body = pb; haveBody = true; }
                 else body.Encapsulate(pb);
             }
@@ -313,8 +313,8 @@ namespace BaseCamp
             csm.Log(brim, brim + Vector3.up * 0.05f, r0 + 0.07f, 14);
             csm.Log(brim + Vector3.up * 0.05f, brim + Vector3.up * 0.11f, r0 + 0.02f, 12);
             // A 9 cm collar sits 3 cm below the roof line, where the pipe passes through.
-            Vector3 h3 = new Vector3(lp.x, roof - at.y - 0.03f, lp.z);
-            csm.Log(h3, h3 + Vector3.up * 0.09f, r0 + 0.035f, 14);
+            Vector3 collar = new Vector3(lp.x, roof - at.y - 0.03f, lp.z);
+            csm.Log(collar, collar + Vector3.up * 0.09f, r0 + 0.035f, 14);
             csm.Make(g.transform, "chimney (cap and collar)", _cIron);
             if (haveBody) CampCol(g.transform, "stove", body.min, body.max);
             // burns stays empty for a cold stove. A fire that fails is reported in the returned
@@ -516,13 +516,13 @@ namespace BaseCamp
             int put = 0;
             int kept = 0;
             Dictionary<int, SaveablePrefab> crateIdx = null;
-            Transform hlt = li.transform;
-            Transform hi = HouseIsland(hlt);
-            float lift = HouseLift(hlt, hi);
-            bool asked = Mathf.Abs(lift) > 0.01f;
+            Transform store = li.transform;
+            Transform island = HouseIsland(store);
+            float lift = HouseLift(store, island);
+            bool lifted = Mathf.Abs(lift) > 0.01f;
             // The sunk store is raised by lift while items are saved, so their saved places read
             // against it standing. The finally clause lowers it again even if saving throws.
-            if (asked) hlt.position += Vector3.up * lift;
+            if (lifted) store.position += Vector3.up * lift;
             int heldAt = 0;
             try
             {
@@ -534,13 +534,13 @@ namespace BaseCamp
                     if (pr.GetParentObject() != index) continue;
                     ShipItem si = pr.GetComponent<ShipItem>();
                     if (WithYou(si) || InCarriedCrate(pr, ref crateIdx)) { kept++; continue; }
-                    if (AtItsBody(si)) heldAt++;
+                    if (BackToItsBody(si)) heldAt++;
                     li.AddCachedItemFromSaveData(pr.PrepareSaveData());
                     pr.SetParentObject(-2);
                     put++;
                 }
             }
-            finally { if (asked) hlt.position -= Vector3.up * lift; }
+            finally { if (lifted) store.position -= Vector3.up * lift; }
             // This is reached on every call past the early returns, even when nothing was put
             // away.
             li.SetItemsLoaded(false);

@@ -17,7 +17,7 @@ namespace BaseCamp
 
         // Moves an item back onto its own rigidbody when the two have drifted apart
         // by half a metre or more; true when it was moved.
-        private static bool AtItsBody(ShipItem it)
+        private static bool BackToItsBody(ShipItem it)
         {
             try
             {
@@ -185,7 +185,7 @@ namespace BaseCamp
         //  • `what` - a name for this boat's log lines.
         private void PutBack(BoatLocalItems li, string what)
         {
-            System.Collections.Generic.List<SavePrefabData> sets = li.GetCachedItems();
+            List<SavePrefabData> sets = li.GetCachedItems();
             // Counted before spawning, for the log line.
             int kept = (sets != null) ? sets.Count : 0;
             MethodInfo restock = AccessTools.Method(typeof(BoatLocalItems), "SpawnCachedItems");
@@ -331,14 +331,14 @@ namespace BaseCamp
             ParticleSystem smokeSrc = (fireTrig != null) ? StoveField<ParticleSystem>(fireTrig, "smokeParticles") : null;
             if (fireSrc != null)
             {
-                GameObject keep = StoveParticlesCopy(fireSrc.gameObject, stove,
+                GameObject flames = StoveParticlesCopy(fireSrc.gameObject, stove,
                     (smokeSrc != null && smokeSrc != fireSrc) ? smokeSrc.name : null);
-                keep.name = "flames (the stove's own)";
-                at(keep.transform, toStove(fireSrc.transform));
+                flames.name = "flames (the stove's own)";
+                at(flames.transform, toStove(fireSrc.transform));
                 // Made active here so the flames run on their own. loop and playOnAwake keep them
                 // going after later toggling.
-                keep.SetActive(true);
-                ParticleSystem fire = keep.GetComponent<ParticleSystem>();
+                flames.SetActive(true);
+                ParticleSystem fire = flames.GetComponent<ParticleSystem>();
                 if (fire != null)
                 {
                     ParticleSystem.MainModule m = fire.main;
@@ -352,7 +352,7 @@ namespace BaseCamp
                     // Child systems that are some system's sub-emitter are left out of
                     // the kids; every other child system besides the fire goes in.
                     HashSet<ParticleSystem> subs = new HashSet<ParticleSystem>();
-                    foreach (ParticleSystem ps in keep.GetComponentsInChildren<ParticleSystem>(true))
+                    foreach (ParticleSystem ps in flames.GetComponentsInChildren<ParticleSystem>(true))
                     {
                         ParticleSystem.SubEmittersModule so = ps.subEmitters;
                         if (!so.enabled) continue;
@@ -362,7 +362,7 @@ namespace BaseCamp
                             if (s != null) subs.Add(s);
                         }
                     }
-                    foreach (ParticleSystem ps in keep.GetComponentsInChildren<ParticleSystem>(true))
+                    foreach (ParticleSystem ps in flames.GetComponentsInChildren<ParticleSystem>(true))
                     {
                         if (ps != fire && !subs.Contains(ps)) cb.kids.Add(ps);
                     }
@@ -371,7 +371,7 @@ namespace BaseCamp
                     fire.Clear(true);
                     said.Add("its own flames (" + cb.fireMaxEm.ToString("F0") + " a second at full)");
                 }
-                else UnityEngine.Object.Destroy(keep);
+                else UnityEngine.Object.Destroy(flames);
             }
             else said.Add("NO flames (the stove's fuel box has none)");
             // ---------- the light inside and the door glow ----------
@@ -451,7 +451,7 @@ namespace BaseCamp
                 }
             }
             List<Renderer> coalRend = new List<Renderer>();
-            int coalQuads = 0;
+            int coalParts = 0;
             foreach (KeyValuePair<Material, List<CombineInstance>> g in glows)
             {
                 Mesh cm = new Mesh();
@@ -472,10 +472,10 @@ namespace BaseCamp
                 // Coals are built switched off and cast no shadows.
                 cr.enabled = false;
                 coalRend.Add(cr);
-                coalQuads += g.Value.Count;
+                coalParts += g.Value.Count;
             }
             cb.coals = coalRend.ToArray();
-            if (coalQuads > 0) said.Add(coalQuads + " coal(s) glowing");
+            if (coalParts > 0) said.Add(coalParts + " coal(s) glowing");
             // ---------- the logs: a real firewood prefab's own mesh, as a pile ----------
             GameObject fw = StoveFirewood();
             MeshFilter fwMf = (fw != null) ? (fw.GetComponent<MeshFilter>() ?? fw.GetComponentInChildren<MeshFilter>(true)) : null;
@@ -488,12 +488,12 @@ namespace BaseCamp
                     // The mesh filter's pose within the firewood prefab, so a mesh on a child
                     // object keeps its offset from the prefab root.
                     Matrix4x4 fwPre = fw.transform.worldToLocalMatrix * fwMf.transform.localToWorldMatrix;
-                    Matrix4x4 deckInv = toStove(fireTrig.transform.parent);
+                    Matrix4x4 parentToStove = toStove(fireTrig.transform.parent);
                     // Templates with a CabinStoveItem get three full-size logs laid 0.115 apart,
                     // slightly yawed. Others get three logs at 0.7 scale turned 90 degrees, 0.065
                     // apart.
-                    bool triad = (tpl.GetComponent("CabinStoveItem") != null);
-                    (Vector3 off, Vector3 eul, float sc)[] logs = triad
+                    bool cabin = (tpl.GetComponent("CabinStoveItem") != null);
+                    (Vector3 off, Vector3 eul, float sc)[] logs = cabin
                         ? new[] { (Vector3.zero, Vector3.zero, 1f), (new Vector3(0.02f, 0f, -0.115f), new Vector3(0f, 10f, 0f), 1f), (new Vector3(-0.02f, 0f, 0.115f), new Vector3(0f, -8f, 0f), 1f) }
                         : new[] { (Vector3.zero, new Vector3(0, 90f, 0), 0.7f), (new Vector3(-0.065f, 0f, 0f), new Vector3(0, 90f, 0), 0.7f), (new Vector3(0.065f, 0f, 0f), new Vector3(0, 90f, 0), 0.7f) };
                     GameObject[] pile = new GameObject[logs.Length];
@@ -501,8 +501,8 @@ namespace BaseCamp
                     {
                         // Each log sits at the fuel trigger's local position plus its offset, in
                         // the frame of the trigger's parent, carried into the stove's frame by
-                        // deckInv.
-                        Matrix4x4 lm = deckInv * Matrix4x4.TRS(fireTrig.transform.localPosition + logs[i].off,
+                        // parentToStove.
+                        Matrix4x4 lm = parentToStove * Matrix4x4.TRS(fireTrig.transform.localPosition + logs[i].off,
                             Quaternion.Euler(logs[i].eul), Vector3.one * logs[i].sc) * fwPre;
                         GameObject lg = new GameObject("log " + (i + 1));
                         lg.transform.SetParent(stove, false);

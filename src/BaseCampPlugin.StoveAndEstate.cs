@@ -296,12 +296,12 @@ public partial class BaseCampPlugin
         fold(new[] { V(-TentDoorHalf, TentDoorTop, halfLong), V(TentDoorHalf, TentDoorTop, halfLong), V(TentDoorHalf, gable2, halfLong), V(0, TentRidge, halfLong), V(-TentDoorHalf, gable2, halfLong) }, Vector3.forward, Vector3.right);
         cv.Make(F, "canvas", _cCanvas);
         // Poles: the ridge pole, and two uprights under it.
-        CampMb wood = Oak4();
+        CampMb wood = OakMb();
         wood.Log(V(0, 2.7f, -halfLong - 0.1f), V(0, 2.7f, halfLong + 0.1f), 0.04f, 8, null);
         foreach (float z in new[] { -halfLong + 0.25f, halfLong - 0.35f }) wood.Log(V(0, 0, z), V(0, 2.7f, z), 0.04f, 8, null);
         // its guy ropes: three along each side, from the fly's edge to a stake
         CampMb lines = new CampMb(0.5f);
-        CampMb stakes = Oak4();
+        CampMb stakes = OakMb();
         foreach (float side in new[] { -1f, 1f })
             foreach (float z in new[] { -halfLong + 0.4f, 0f, halfLong - 0.4f })
             {
@@ -362,7 +362,7 @@ public partial class BaseCampPlugin
             catch (Exception e) { Logger.LogWarning("Base Camp: a tent flap - " + e.Message); }
         }
         // the cot: four legs, two side rails and the canvas between them, and its bed
-        CampMb cot = Oak4();
+        CampMb cot = OakMb();
         CampMb bedding = new CampMb(0.8f);
         int beds = 0;
         // The cot spans x 1.3 to 2.0 m, 0.15 m from the east wall, and z from -2.15 to -0.25 m.
