@@ -127,7 +127,7 @@ namespace BaseCamp
         public Quaternion turn;     // the tent's heading (its door toward the player)
         public float gLo, gHi;      // the lowest and highest ground under the tent
         public string why;          // null: fine; "": the look missed; else the reason it can't
-        public bool onDk;
+        public bool onDeck;
         public Transform island;
         public bool placed;         // mid, turn and floor hold a spot (even a refused one)
         public Vector3 mid;         // the tent's middle

@@ -212,18 +212,18 @@ namespace BaseCamp
             foreach (float hs in new float[] { -1f, 1f })
             {
                 // Min and Max give the west band, with its negative x, a positive size.
-                Vector3 a = Vector3.Min(new Vector3(hs * (d + margin), 0.45f, -hz), new Vector3(hs * (hx + 0.04f), TentWall, hz));
-                Vector3 bdx = Vector3.Max(new Vector3(hs * (d + margin), 0.45f, -hz), new Vector3(hs * (hx + 0.04f), TentWall, hz));
+                Vector3 lo = Vector3.Min(new Vector3(hs * (d + margin), 0.45f, -hz), new Vector3(hs * (hx + 0.04f), TentWall, hz));
+                Vector3 hi = Vector3.Max(new Vector3(hs * (d + margin), 0.45f, -hz), new Vector3(hs * (hx + 0.04f), TentWall, hz));
                 var band = new GameObject("head room (" + (hs < 0f ? "west" : "east") + " side - the player only, standing)");
                 band.transform.SetParent(F, false);
-                band.transform.localPosition = (a + bdx) * 0.5f;
+                band.transform.localPosition = (lo + hi) * 0.5f;
                 band.layer = 12;
                 var bx = band.AddComponent<BoxCollider>();
-                bx.size = bdx - a;
+                bx.size = hi - lo;
                 heads.Add(bx);
             }
-            var mono = F.gameObject.AddComponent<TentHeadRoom>();
-            mono.hx = hx; mono.hz = hz; mono.standX = d; mono.bands = heads.ToArray();
+            var headRoom = F.gameObject.AddComponent<TentHeadRoom>();
+            headRoom.hx = hx; headRoom.hz = hz; headRoom.standX = d; headRoom.bands = heads.ToArray();
 
             // ridge and upright poles
             CampCol(F, "ridge pole (a hook fixes to it)", new Vector3(-0.04f, 2.33f + 0.33f, -hz - 0.1f), new Vector3(0.04f, 2.33f + 0.41f, hz + 0.1f));
@@ -320,8 +320,8 @@ namespace BaseCamp
             {
                 if (go != null)
                 {
-                    var st = go.GetComponent<ShipItem>();
-                    try { if (st != null) st.DestroyItem(); else UnityEngine.Object.Destroy(go); }
+                    var item = go.GetComponent<ShipItem>();
+                    try { if (item != null) item.DestroyItem(); else UnityEngine.Object.Destroy(go); }
                     catch (Exception) { UnityEngine.Object.Destroy(go); }
                 }
                 Logger.LogWarning("Base Camp: the tent's chest could not be made - " + e.Message);
@@ -388,8 +388,8 @@ namespace BaseCamp
             // The ray reaches 9 m, but the reach check below refuses anything over 8 m on the
             // flat.
             if (!have) { s.why = "Look at the ground where you want it (within 8 m)."; return s; }
-            Transform isl = null; bool dk = false; int idx = -1;
-            if (!dk && Refs.islands != null)
+            Transform isl = null; bool onDeck = false; int idx = -1;
+            if (!onDeck && Refs.islands != null)
             {
                 var hor = dh.collider.GetComponentInParent<IslandHorizon>();
                 var scn = dh.collider.GetComponentInParent<IslandSceneryScene>();
@@ -404,7 +404,7 @@ namespace BaseCamp
                         { idx = i; break; }
                 if (idx >= 0) isl = Refs.islands[idx];
             }
-            s.onDk = dk; s.island = isl; s.idx = idx;
+            s.onDeck = onDeck; s.island = isl; s.idx = idx;
             // The pitch line, exactly where the ghost shows it.
             Vector3 from = cam.transform.position;
             // toward runs flat from the hit back to the player. LookRotation on it turns the door
@@ -427,7 +427,7 @@ namespace BaseCamp
             // placed is set before the checks, so the ghost shows the spot even when a reason
             // refuses it.
             s.placed = true; s.mid = m0; s.turn = t0; s.floor = dh.point.y;
-            if (!dk && isl == null) { s.why = "That is not an island's land."; return s; }
+            if (!onDeck && isl == null) { s.why = "That is not an island's land."; return s; }
             if (reach > 8f) { s.why = "Too far - come closer."; return s; }
             s.why = TentPitchCheck(m0, t0, out s.gLo, out s.gHi);
             // The floor sits 40% of the way up the ground range. A range of 1.0 to 1.3 gives 1.12.

@@ -546,11 +546,11 @@ namespace BaseCamp
         // an item whose class adds nothing of its own to the use, pick-up, drop and look handling
         private static bool TentPlainKind(Type t)
         {
-            HashSet<Type> mine = new HashSet<Type> { typeof(ShipItem), typeof(PickupableItem), typeof(GoPointerButton) };
+            HashSet<Type> baseKinds = new HashSet<Type> { typeof(ShipItem), typeof(PickupableItem), typeof(GoPointerButton) };
             Func<string, Type[], bool> plain = (name, args) =>
             {
                 MethodInfo mi = t.GetMethod(name, args);
-                return mi == null || mine.Contains(mi.DeclaringType);
+                return mi == null || baseKinds.Contains(mi.DeclaringType);
             };
             return plain("OnAltActivate", Type.EmptyTypes)
                 && plain("OnAltActivate", new Type[] { typeof(GoPointer) })

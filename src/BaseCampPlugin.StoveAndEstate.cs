@@ -307,10 +307,10 @@ public partial class BaseCampPlugin
             {
                 // Each rope runs from the fly's edge to a point 1.35 m out from the wall centre
                 // line and 0.15 m up.
-                Vector3 peg = V(side * (half + TentFly), eave, z), knock = V(side * (half + 1.35f), 0.15f, z);
-                lines.Log(peg, knock, 0.008f, 4, null);
+                Vector3 eaveAt = V(side * (half + TentFly), eave, z), peg = V(side * (half + 1.35f), 0.15f, z);
+                lines.Log(eaveAt, peg, 0.008f, 4, null);
                 // the stake, knocked into the ground
-                stakes.Timber(V(knock.x - 0.025f, -0.25f, knock.z - 0.025f), V(knock.x + 0.025f, 0.22f, knock.z + 0.025f));
+                stakes.Timber(V(peg.x - 0.025f, -0.25f, peg.z - 0.025f), V(peg.x + 0.025f, 0.22f, peg.z + 0.025f));
             }
         wood.Make(F, "poles", _cOak);
         lines.Make(F, "guy ropes", _cRope);
@@ -478,11 +478,11 @@ public partial class BaseCampPlugin
     internal void TentPlaceFromSave(Dictionary<string, string> notes, string from)
     {
         // Null notes or a missing key reads as not owned.
-        string was = null; if (notes != null) notes.TryGetValue(TentPlaceKey, out was);
+        string record = null; if (notes != null) notes.TryGetValue(TentPlaceKey, out record);
         // A snapshot is taken before reading, so only a real change is logged.
-        char b = _ctMode; string words = TentPlaceText();
-        if (!TentPlaceRead(was)) Logger.LogWarning("Base Camp: the tent's place in " + from + " could not be read ('" + was + "') - taken as packed in its chest.");
-        if (_ctMode != b || TentPlaceText() != words) Logger.LogInfo("Base Camp: your wall tent (from " + from + ") - " + TentPlaceWords() + ".");
+        char modeBefore = _ctMode; string textBefore = TentPlaceText();
+        if (!TentPlaceRead(record)) Logger.LogWarning("Base Camp: the tent's place in " + from + " could not be read ('" + record + "') - taken as packed in its chest.");
+        if (_ctMode != modeBefore || TentPlaceText() != textBefore) Logger.LogInfo("Base Camp: your wall tent (from " + from + ") - " + TentPlaceWords() + ".");
         TentPlaceEntry();
     }
 

@@ -81,12 +81,12 @@ namespace BaseCamp
             foreach (float side in new[] { -1f, 1f })
                 foreach (float vs in new[] { -1f, 1f })
                 {
-                    foreach (float z in new[] { -0.15f, -0.05f, 0.05f, 0.15f })
+                    foreach (float y in new[] { -0.15f, -0.05f, 0.05f, 0.15f })
                     {
                         float p = vs * 0.3828f;
                         worn.Face(new[] {
-                            new Vector3(side * TcX, z - 0.022f, p), new Vector3(side * 0.475f, z - 0.013f, p),
-                            new Vector3(side * 0.475f, z + 0.013f, p), new Vector3(side * TcX, z + 0.022f, p)
+                            new Vector3(side * TcX, y - 0.022f, p), new Vector3(side * 0.475f, y - 0.013f, p),
+                            new Vector3(side * 0.475f, y + 0.013f, p), new Vector3(side * TcX, y + 0.022f, p)
                         }, new Vector3(0f, 0f, vs), Vector3.up, Vector3.right, 1.2f, 0.25f, seg());
                     }
 
@@ -101,21 +101,21 @@ namespace BaseCamp
                 }
 
             float py = 0.408f, pl = 0.528f, pd = 0.04f;
-            foreach (float and in new[] { 1f, -1f })
+            foreach (float sz in new[] { 1f, -1f })
             {
                 ply.Slab(
                     new[] {
-                        new Vector3(-pl, TcFoot, and * py), new Vector3(pl, TcFoot, and * py),
-                        new Vector3(pl, TcPlinth, and * py), new Vector3(-pl, TcPlinth, and * py)
+                        new Vector3(-pl, TcFoot, sz * py), new Vector3(pl, TcFoot, sz * py),
+                        new Vector3(pl, TcPlinth, sz * py), new Vector3(-pl, TcPlinth, sz * py)
                     },
-                    new Vector3(0f, 0f, -and), pd, Vector3.right, seg(), worn);
-                ply.Block(new Vector3(-(pl + 0.01f), TcPlinth - 0.024f, and * py),
-                    new Vector3(pl + 0.01f, TcPlinth, and * (py + 0.01f)), seg(), worn);
+                    new Vector3(0f, 0f, -sz), pd, Vector3.right, seg(), worn);
+                ply.Block(new Vector3(-(pl + 0.01f), TcPlinth - 0.024f, sz * py),
+                    new Vector3(pl + 0.01f, TcPlinth, sz * (py + 0.01f)), seg(), worn);
             }
             foreach (float sx in new[] { -1f, 1f })
             {
-                // End plinth boards stop one board thickness short of ±py. With py = 0.408 and pd
-                // = 0.04 they span ±0.368 and fit between the front and back boards.
+                // End plinth boards stop one board thickness short of ±py. With py = 0.408 sz pd
+                // = 0.04 they span ±0.368 sz fit between the front sz back boards.
                 float fL = py - pd;
                 ply.Slab(
                     new[] {
@@ -131,8 +131,8 @@ namespace BaseCamp
             // The plate's width at height fraction t runs from 0.035 at the top (t = 0) to 0.12 at
             // the foot (t = 1). It is built in six flat steps.
             float Bulge(float t) { return 0.035f + 0.085f * t * t; }
-            foreach (float and2 in new[] { -1f, 1f })
-                foreach (float andi in new[] { -1f, 1f })
+            foreach (float sx in new[] { -1f, 1f })
+                foreach (float sz in new[] { -1f, 1f })
                     for (int step = 0; step < 6; step++)
                     {
                         float u0 = step / 6f, u1 = (step + 1f) / 6f;
@@ -140,34 +140,34 @@ namespace BaseCamp
                         float h0 = Bulge(u0), h1 = Bulge(u1);
                         // The plate sits 5.5 mm outside the plinth face. The 0.004 matches the
                         // plate thickness passed to Slab, which leaves a 1.5 mm gap.
-                        float zf = andi * (py + 0.0015f + 0.004f);
+                        float zf = sz * (py + 0.0015f + 0.004f);
                         // The outer edge overhangs the plinth corner by 1 mm, so the two plates
                         // meet past the edge.
-                        float xe = and2 * (pl + 0.001f);
+                        float xe = sx * (pl + 0.001f);
                         iron.Slab(
-                            new[] { new Vector3(xe, y0, zf), new Vector3(and2 * (pl - h0), y0, zf),
-                                    new Vector3(and2 * (pl - h1), y1, zf), new Vector3(xe, y1, zf) },
-                            new Vector3(0f, 0f, -andi), 0.004f, Vector3.up, seg(), null);
-                        float xi = and2 * (pl + 0.0015f + 0.004f);
-                        float ze = andi * (py + 0.001f);
+                            new[] { new Vector3(xe, y0, zf), new Vector3(sx * (pl - h0), y0, zf),
+                                    new Vector3(sx * (pl - h1), y1, zf), new Vector3(xe, y1, zf) },
+                            new Vector3(0f, 0f, -sz), 0.004f, Vector3.up, seg(), null);
+                        float xi = sx * (pl + 0.0015f + 0.004f);
+                        float ze = sz * (py + 0.001f);
                         iron.Slab(
-                            new[] { new Vector3(xi, y0, ze), new Vector3(xi, y0, andi * (py - h0)),
-                                    new Vector3(xi, y1, andi * (py - h1)), new Vector3(xi, y1, ze) },
-                            new Vector3(-and2, 0f, 0f), 0.004f, Vector3.up, seg(), null);
+                            new[] { new Vector3(xi, y0, ze), new Vector3(xi, y0, sz * (py - h0)),
+                                    new Vector3(xi, y1, sz * (py - h1)), new Vector3(xi, y1, ze) },
+                            new Vector3(-sx, 0f, 0f), 0.004f, Vector3.up, seg(), null);
                     }
 
             // The lid skirt is 6 mm smaller on each side than the plinth (0.402 against 0.408,
             // 0.522 against 0.528).
             float fy = 0.402f, cl = 0.522f;
-            foreach (float andi in new[] { 1f, -1f })
+            foreach (float sz in new[] { 1f, -1f })
             {
                 pine.Slab(
                     new[] {
-                        new Vector3(-cl, TcLidY0, andi * fy), new Vector3(cl, TcLidY0, andi * fy),
-                        new Vector3(cl, TcLidY1, andi * fy), new Vector3(-cl, TcLidY1, andi * fy)
+                        new Vector3(-cl, TcLidY0, sz * fy), new Vector3(cl, TcLidY0, sz * fy),
+                        new Vector3(cl, TcLidY1, sz * fy), new Vector3(-cl, TcLidY1, sz * fy)
                     },
-                    new Vector3(0f, 0f, -andi), TcSkirt, Vector3.right, seg(), worn);
-                pine.Block(new Vector3(-(cl + 0.008f), TcLidY0, andi * fy), new Vector3(cl + 0.008f, 0.206f, andi * (fy + 0.008f)), seg(), worn);
+                    new Vector3(0f, 0f, -sz), TcSkirt, Vector3.right, seg(), worn);
+                pine.Block(new Vector3(-(cl + 0.008f), TcLidY0, sz * fy), new Vector3(cl + 0.008f, 0.206f, sz * (fy + 0.008f)), seg(), worn);
             }
             foreach (float sx in new[] { -1f, 1f })
             {
@@ -212,12 +212,11 @@ namespace BaseCamp
                             new Vector3(fz, 0.088f, az + 0.05f), new Vector3(fz, 0.088f, az - 0.05f)
                         },
                         new Vector3(-sx, 0f, 0f), 0.004f, Vector3.up, seg(), null);
-                    float fin = sx * (TcX + 0.0015f + 0.004f);
                     float side = sx * 0.5145f;
                     float[] finZ = { -0.043f, 0.043f };
                     foreach (float off in finZ)
-                        iron.Block(new Vector3(fin, 0.002f, az + off - 0.0045f), new Vector3(side, 0.050f, az + off + 0.0045f), seg(), null);
-                    iron.Block(new Vector3(fin, -0.006f, az - 0.0475f), new Vector3(side, 0.003f, az + 0.0475f), seg(), null);
+                        iron.Block(new Vector3(fz, 0.002f, az + off - 0.0045f), new Vector3(side, 0.050f, az + off + 0.0045f), seg(), null);
+                    iron.Block(new Vector3(fz, -0.006f, az - 0.0475f), new Vector3(side, 0.003f, az + 0.0475f), seg(), null);
                     foreach (float off in finZ)
                         iron.Block(new Vector3(sx * 0.504f, 0.040f, az + off - 0.007f),
                             new Vector3(sx * 0.516f, 0.054f, az + off + 0.007f), seg(), null);
