@@ -168,8 +168,8 @@ namespace BaseCamp
             return CampFinish(t, px);
         }
 
-        // one of the tent's plank beds: the thing's BoxCollider, a SleepPoint
-        // beside it, the CampBed script that makes and lifts it, and the outline box the
+        // one of the tent's plank beds: the thing's BoxCollider, its sleep
+        // position, the CampBed script that makes and lifts it, and the outline box the
         // world highlights
         private void CampBedAt(Transform F, string name, Vector3 lo, Vector3 hi, Vector3 sleepLocal, float yaw)
         {

@@ -219,8 +219,7 @@ namespace BaseCamp
         private static T StoveField<T>(object o, string field) where T : class
         {
             if (o == null) return null;
-            // Only fields declared on the runtime type are found. A private field of a base class
-            // is missed. A value of another type also gives null.
+            // A private field of a base class is missed. A value of another type also gives null.
             FieldInfo fi = o.GetType().GetField(field, BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
             return (fi != null) ? (fi.GetValue(o) as T) : null;
         }

@@ -453,8 +453,8 @@ namespace BaseCamp
             Vector3 mid = site.mid;
             Quaternion turn = site.turn;
             Transform isl = site.island; int idx = site.idx;
-            // Record first and WRITE BEFORE THE BUILD: should a build throw, the file
-            // and the ship are already agreed.
+            // Record first and WRITE BEFORE THE BUILD: should a build throw, the save
+            // record and the save entry are already agreed.
             var pitchHere = new Vector3(mid.x, floor, mid.z);
             float wantYaw = turn.eulerAngles.y;
             Vector3 lp = isl.InverseTransformPoint(pitchHere);

@@ -17,7 +17,7 @@ public partial class BaseCampPlugin
     /// <summary>
     /// A working copy of the game's stove on the tent's hearth. It has a dormant ShipItemStove,
     /// which is switched off until something wakes it, with the template's cooking efficiency
-    /// (never below 1). It gets one cook place where the template has its own, and a sizzle that
+    /// (1 where it is zero or below). It gets one cook place where the template has its own, and a sizzle that
     /// copies the template's audio. It is ruled by a CampTentStove and has an invisible click
     /// target over its body. Returns a line for the info entry.
     /// </summary>
@@ -43,7 +43,7 @@ public partial class BaseCampPlugin
             var fCookEff = typeof(ShipItemStove).GetField("cookEfficiency", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
             if (fCookEff != null && tplFire != null) fCookEff.SetValue(fire, fCookEff.GetValue(tplFire));
             if (fCookEff != null && fCookEff.FieldType == typeof(float) && (float)fCookEff.GetValue(fire) <= 0f)
-                fCookEff.SetValue(fire, 1f);                      // never less than 1
+                fCookEff.SetValue(fire, 1f);                      // 1 where it was zero or below
             // This renames the work object, since a component's name is its GameObject's. A
             // reflection failure above skips it, because it shares the try.
             fire.name = "Base Camp tent stove";
@@ -114,7 +114,8 @@ public partial class BaseCampPlugin
         var mr = go.AddComponent<MeshRenderer>(); mr.sharedMaterial = TowerFireplace.UnseenMat();
         mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; mr.receiveShadows = false;
         var col = go.AddComponent<BoxCollider>(); col.isTrigger = true;
-        // The click box is 2 cm past the body on each side in x and z, and 1.5 cm above and below.
+        // The click box is 2 cm past the body on each side in x and z and, with its 5 mm lift,
+        // 2 cm above and 1 cm below.
         col.size = body.size + new Vector3(0.04f, 0.03f, 0.04f);
         // The description is taken once, here, from LookText(null). It is not refreshed by this
         // code.
